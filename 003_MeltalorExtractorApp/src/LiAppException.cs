@@ -1,0 +1,5 @@
+namespace Meltalor.Extractor.App;
+
+public class LiAppException(string message) : Exception(message)
+{
+}
