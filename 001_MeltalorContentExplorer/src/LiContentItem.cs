@@ -29,6 +29,7 @@ namespace Meltalor.ContentExplorer
     {
         same,
         remoteIsNewer,
-        remoteIsUnknown
+        remoteIsUnknown,
+        localIsOnlyAvailable
     }
 }

@@ -214,8 +214,8 @@ namespace Meltalor.ContentExplorer
 
         public Stream OpenStream(Uri uri, StreamMode mode, StreamAccess access, StreamShare share, int bufferSize)
         {
-            if (mode != StreamMode.open) throw new ArgumentException($"mode is not supported! mode: {mode}");
-            if (access != StreamAccess.read) throw new ArgumentException($"access is not supported! access: {access}");
+            if (mode != StreamMode.Open) throw new ArgumentException($"mode is not supported! mode: {mode}");
+            if (access != StreamAccess.Read) throw new ArgumentException($"access is not supported! access: {access}");
 
             // Any bpack_meta.json path returns the cached listing, whatever the rest of the URI
             // is.

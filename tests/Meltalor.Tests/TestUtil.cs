@@ -36,3 +36,73 @@ public sealed class TempFolder : IDisposable
         try { Directory.Delete(Path, true); } catch { }
     }
 }
+
+public static class Packages
+{
+    /// <summary>A package folder: bpack_meta.json naming the title, and a .bpack zip holding index.html.</summary>
+    public static string Make(string folder, string id, string title, string page = "<h1>hello</h1>")
+    {
+        var packageFolder = Path.Combine(folder, id);
+        Directory.CreateDirectory(packageFolder);
+        var bpackPath = Path.Combine(packageFolder, id + ".bpack");
+        using (var zip = System.IO.Compression.ZipFile.Open(bpackPath, System.IO.Compression.ZipArchiveMode.Create))
+        {
+            using var writer = new StreamWriter(zip.CreateEntry("index.html").Open());
+            writer.Write(page);
+        }
+        File.WriteAllText(Path.Combine(packageFolder, "bpack_meta.json"),
+            "{\"name\":\"" + id + "\",\"contentInfo\":{\"title\":\"" + title + "\"},\"entries\":[{\"name\":\"" + id + ".bpack\"}]}");
+        return packageFolder;
+    }
+}
+
+/// <summary>An HTTP listener on 127.0.0.1 that records each request and answers 204, or serves a folder's files.</summary>
+public sealed class LocalHttpServer : IDisposable
+{
+    private readonly System.Net.HttpListener _listener = new();
+    private readonly string _folder;
+    public System.Collections.Concurrent.ConcurrentQueue<(string Url, string UserAgent, string Body)> Requests { get; } = new();
+    public string Address { get; }
+
+    public LocalHttpServer(string folder = null)
+    {
+        _folder = folder;
+        var port = FreePort();
+        Address = $"http://127.0.0.1:{port}/";
+        _listener.Prefixes.Add(Address);
+        _listener.Start();
+        Task.Run(Serve);
+    }
+
+    public static int FreePort()
+    {
+        var socket = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        socket.Start();
+        var port = ((System.Net.IPEndPoint)socket.LocalEndpoint).Port;
+        socket.Stop();
+        return port;
+    }
+
+    private async Task Serve()
+    {
+        while (_listener.IsListening)
+        {
+            System.Net.HttpListenerContext context;
+            try { context = await _listener.GetContextAsync(); } catch { return; }
+            var body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
+            Requests.Enqueue((context.Request.Url!.PathAndQuery, context.Request.UserAgent, body));
+            var path = _folder == null ? null : Path.Combine(_folder, Uri.UnescapeDataString(context.Request.Url.AbsolutePath.TrimStart('/')));
+            if (path != null && File.Exists(path))
+            {
+                var bytes = File.ReadAllBytes(path);
+                context.Response.ContentLength64 = bytes.Length;
+                await context.Response.OutputStream.WriteAsync(bytes);
+            }
+            else
+                context.Response.StatusCode = _folder == null ? 204 : 404;
+            context.Response.Close();
+        }
+    }
+
+    public void Dispose() => _listener.Close();
+}
