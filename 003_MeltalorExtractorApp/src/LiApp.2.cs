@@ -1,12 +1,9 @@
 using Meltalor.Extractor.Stat;
 using Meltalor.Core;
-using Meltalor.Extractor.ContentExplorer;
 using PortableStorage.Exceptions;
-using Meltalor.Extractor.Net;
 using System.Net.Http;
 using PortableStorage;
 using Meltalor.ContentExplorer;
-using Meltalor.Extractor.Exceptions;
 
 namespace Meltalor.Extractor.App;
 
@@ -53,7 +50,7 @@ public interface ILiApi
     LiAppFeatures appFeatures { get; }
     LiUserSettings get_userSettings();
     void set_userSettings(object value);
-    LiContentItem getContentItem(string path, string remoteUrl = null, string remoteViewMode = LiContentItem_ViewMode.none);
+    LiContentItem getContentItem(string path, string remoteUrl = null, string remoteViewMode = nameof(RemoteViewMode.none));
     void deleteContentItem(string path);
     void syncDowload(string path, string remoteUrl);
     void syncStop(string path);

@@ -19,8 +19,6 @@ using Meltalor.ContentExplorer;
 using Meltalor.Core.Logging;
 using DirectSp;
 using Ga4.Ga4Tracking;
-using Meltalor.LocalWebServer.Api;
-using Meltalor.LocalWebServer.Rpc;
 using System.Runtime.InteropServices;
 
 using System.Text.RegularExpressions;
@@ -1019,7 +1017,7 @@ namespace Meltalor.Extractor.App
 
 		public void syncDowload(string path, string remoteUrl)
 		{
-			ProcessContentItem(path, remoteUrl, RemoteViewMode.Download, true);
+			ProcessContentItem(path, remoteUrl, RemoteViewMode.cacheAndFetch, true);
 		}
 
 		public void syncStop(string path)
