@@ -96,7 +96,7 @@ class LiJump
         startInfo.Arguments = "/ui Toosheh_" + UiVersion + " /cid " + _googleClientId;
         startInfo.CreateNoWindow = true;
         startInfo.UseShellExecute = true;
-        startInfo.Verb = "runas";
+        if (OperatingSystem.IsWindows()) startInfo.Verb = "runas"; // elevation is Windows-only; elsewhere Process.Start refuses a verb
 
         var process = new Process();
         process.StartInfo = startInfo;

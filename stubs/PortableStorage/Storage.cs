@@ -121,6 +121,8 @@ namespace PortableStorage
             return (storage, parts.Length == 0 ? "" : parts[^1]);
         }
 
+        private Uri ChildUri(string name) => new(Uri.AbsoluteUri.TrimEnd(SeparatorChar) + SeparatorChar + Uri.EscapeDataString(name));
+
         private StorageEntry FindLocal(string name) => Entries.FirstOrDefault(x => x.Name == name);
 
         private void Invalidate(string name = null)
@@ -152,7 +154,7 @@ namespace PortableStorage
             var (owner, name) = Resolve(path);
             if (name == "")
                 return owner.Entry;
-            return owner.FindLocal(name) ?? throw new StorageNotFoundException(new Uri(owner.Uri, Uri.EscapeDataString(name)));
+            return owner.FindLocal(name) ?? throw new StorageNotFoundException(owner.ChildUri(name));
         }
 
         public StorageEntry GetStreamEntry(string path)
@@ -188,7 +190,7 @@ namespace PortableStorage
                 entry = FindLocal(name);
             }
             if (entry == null || !entry.IsStorage)
-                throw new StorageNotFoundException(new Uri(Uri, Uri.EscapeDataString(name)));
+                throw new StorageNotFoundException(ChildUri(name));
 
             if (entry.IsVirtualStorage)
             {
@@ -234,7 +236,7 @@ namespace PortableStorage
             if (entry == null || !entry.IsStream)
             {
                 if (mode == StreamMode.Open)
-                    throw new StorageNotFoundException(new Uri(owner.Uri, Uri.EscapeDataString(name)));
+                    throw new StorageNotFoundException(owner.ChildUri(name));
                 return owner.CreateStream(name, share, true, bufferSize);
             }
             var stream = owner.Provider.OpenStream(entry.Uri, mode, access, share, bufferSize);
@@ -275,7 +277,7 @@ namespace PortableStorage
             var (owner, name) = Resolve(path);
             var entry = owner.FindLocal(name);
             if (entry == null || !entry.IsStream)
-                throw new StorageNotFoundException(new Uri(owner.Uri, Uri.EscapeDataString(name)));
+                throw new StorageNotFoundException(owner.ChildUri(name));
             owner.Invalidate(name);
             owner.Provider.RemoveStream(entry.Uri);
             owner.Invalidate(name);
@@ -286,7 +288,7 @@ namespace PortableStorage
             var (owner, name) = Resolve(path);
             var entry = owner.FindLocal(name);
             if (entry == null || entry.IsStream)
-                throw new StorageNotFoundException(new Uri(owner.Uri, Uri.EscapeDataString(name)));
+                throw new StorageNotFoundException(owner.ChildUri(name));
             owner.Invalidate(name);
             owner.Provider.RemoveStorage(entry.Uri);
             owner.Invalidate(name);
@@ -295,7 +297,7 @@ namespace PortableStorage
         public void Rename(string path, string desName)
         {
             var (owner, name) = Resolve(path);
-            var entry = owner.FindLocal(name) ?? throw new StorageNotFoundException(new Uri(owner.Uri, Uri.EscapeDataString(name)));
+            var entry = owner.FindLocal(name) ?? throw new StorageNotFoundException(owner.ChildUri(name));
             owner.Invalidate(name);
             owner.Provider.Rename(entry.Uri, desName);
             owner.Invalidate(desName);

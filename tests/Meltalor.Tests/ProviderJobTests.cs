@@ -1,0 +1,109 @@
+using System.Diagnostics;
+using Xunit;
+
+namespace Meltalor.Tests;
+
+[Collection("app")]
+public class ProviderJobTests
+{
+    static readonly string JumpAgentPath = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/JumpAgent/bin/Debug/net10.0/JumpAgent"));
+
+    [Fact]
+    public async Task Jump_StartsAgentAndTalksThroughPipe()
+    {
+        var temp = new TempFolder();
+        using var server = new LocalHttpServer(temp.Sub("www"));
+        Environment.SetEnvironmentVariable("MELTALOR_JUMP_PATH", JumpAgentPath);
+        Environment.SetEnvironmentVariable("MELTALOR_UPDATE_URI", server.Address + "latest.json");
+        try
+        {
+            using var host = new AppHost(temp);
+            Assert.False((await host.Call("jump_isStarted")).GetBoolean());
+
+            var started = (await host.Call("jump_start")).GetString();
+            Assert.True(started.Contains("Starting..."), started);
+            for (var i = 0; i < 50 && !(await host.Call("jump_isStarted")).GetBoolean(); i++)
+                await Task.Delay(100);
+            Assert.True((await host.Call("jump_isStarted")).GetBoolean());
+            Assert.Contains("Stopping...", (await host.Call("jump_stop")).GetString());
+            Assert.False((await host.Call("jump_isStarted")).GetBoolean());
+        }
+        finally
+        {
+            foreach (var process in Process.GetProcessesByName("JumpAgent"))
+                process.Kill();
+            Environment.SetEnvironmentVariable("MELTALOR_JUMP_PATH", null);
+            Environment.SetEnvironmentVariable("MELTALOR_UPDATE_URI", null);
+        }
+    }
+
+    [Fact]
+    public async Task Updates_FromUpdatesFolderAndOnlineJson()
+    {
+        var temp = new TempFolder();
+        File.WriteAllText(Path.Combine(temp.Sub("www"), "latest.json"), "{\"latestVersion\":\"9.1.0\",\"referUrl\":\"http://127.0.0.1/x.deb\"}");
+        using var server = new LocalHttpServer(Path.Combine(temp.Path, "www"));
+        Environment.SetEnvironmentVariable("MELTALOR_UPDATE_URI", server.Address + "latest.json");
+        try
+        {
+            using var host = new AppHost(temp);
+            Assert.Equal(JsonNull, (await host.Call("checkNewVersion", new { installNewer = false })).ValueKind);
+
+            var updates = Path.Combine(temp.Path, "home", "TooshehFiles", "Updates");
+            Directory.CreateDirectory(updates);
+            File.WriteAllText(Path.Combine(updates, "Toosheh-2.0.0.deb"), "");
+            File.WriteAllText(Path.Combine(updates, "Toosheh-3.1.0.txt"), "");
+            File.WriteAllText(Path.Combine(updates, "Toosheh-0.5.0.deb"), "");
+            await host.Call("refreshStorage");
+            Assert.Equal("2.0.0", (await host.Call("checkNewVersion", new { installNewer = false })).GetString());
+            var error = await Assert.ThrowsAsync<InvalidOperationException>(() => host.Call("checkNewVersion", new { installNewer = true }));
+            Assert.Contains("can't be installed here", error.Message);
+
+            var online = await host.Call("checkNewVersionOnline");
+            Assert.Equal("9.1.0", online.GetProperty("latestVersion").GetString());
+            Assert.True(online.GetProperty("isNewVersionAvailable").GetBoolean());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("MELTALOR_UPDATE_URI", null);
+        }
+    }
+
+    const System.Text.Json.JsonValueKind JsonNull = System.Text.Json.JsonValueKind.Null;
+
+    [Fact]
+    public async Task ReportLogAndExplorer_HandOnToDesktopPrograms()
+    {
+        var temp = new TempFolder();
+        var bin = temp.Sub("bin");
+        var record = Path.Combine(temp.Path, "calls.txt");
+        foreach (var name in new[] { "xdg-email", "xdg-open" })
+        {
+            File.WriteAllText(Path.Combine(bin, name), $"#!/bin/sh\necho {name} \"$@\" >> {record}\n");
+            File.SetUnixFileMode(Path.Combine(bin, name), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        }
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            using var host = new AppHost(temp);
+            var destination = Path.Combine(temp.Path, "home", "TooshehFiles");
+            File.WriteAllText(Path.Combine(destination, "log.txt"), "log");
+            Packages.Make(Path.Combine(destination, "bpacks"), "news", "News");
+            await host.Call("refreshStorage");
+
+            await host.Call("reportLog");
+            await host.Call("selectContentItemInExplorer", new { path = "/bpacks/news" });
+            for (var i = 0; i < 50 && (!File.Exists(record) || File.ReadAllLines(record).Length < 2); i++)
+                await Task.Delay(100);
+
+            var calls = File.ReadAllLines(record);
+            Assert.Contains($"xdg-email --subject Toosheh extraction log --body The extraction log of Broadcast Receiver is attached. --attach {destination}/log.txt support@example.com", calls);
+            Assert.Contains($"xdg-open {destination}/bpacks/news", calls);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+    }
+}
