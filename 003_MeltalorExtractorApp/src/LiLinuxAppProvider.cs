@@ -90,8 +90,8 @@ public class LiLinuxAppProvider : ILiAppProvider
     public bool is_beta => false;
     public bool is_mobile => false;
 
-    public bool is_createHostFinder_supported => false;
-    public LiHostFinder createHostFinder() => throw new NotSupportedException();
+    public bool is_createHostFinder_supported => true;
+    public LiHostFinder createHostFinder() => new LiMdnsHostFinder();
 
     public void launchBrowser(Uri uri) => Run("xdg-open", uri.ToString());
 
