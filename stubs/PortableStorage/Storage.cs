@@ -87,8 +87,9 @@ namespace PortableStorage
             return path1.TrimEnd(SeparatorChar) + SeparatorChar + path2.TrimStart(SeparatorChar);
         }
 
+        /// <summary>The root's entry takes its time from its listing, so a root that can't be listed throws here.</summary>
         public StorageEntry Entry => Parent == null
-            ? new StorageEntry(null, new StorageEntryBase { Name = Name, Uri = Uri, IsStorage = true, Attributes = StreamAttributes.Directory }, false, this)
+            ? new StorageEntry(null, new StorageEntryBase { Name = Name, Uri = Uri, IsStorage = true, Attributes = StreamAttributes.Directory, LastWriteTime = Entries.Max(x => x.LastWriteTime) }, false, this)
             : Parent.GetEntry(Name);
 
         public StorageEntry[] Entries

@@ -89,10 +89,26 @@ public sealed class LocalHttpServer : IDisposable
         {
             System.Net.HttpListenerContext context;
             try { context = await _listener.GetContextAsync(); } catch { return; }
+            _ = Task.Run(() => Handle(context));
+        }
+    }
+
+    private async Task Handle(System.Net.HttpListenerContext context)
+    {
+        try
+        {
             var body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
             Requests.Enqueue((context.Request.Url!.PathAndQuery, context.Request.UserAgent, body));
             var path = _folder == null ? null : Path.Combine(_folder, Uri.UnescapeDataString(context.Request.Url.AbsolutePath.TrimStart('/')));
-            if (path != null && File.Exists(path))
+            if (context.Request.Url.AbsolutePath.EndsWith("/hang.bpack"))
+            {
+                // a download that never ends, for stop and cancel
+                context.Response.ContentLength64 = 1_000_000;
+                await context.Response.OutputStream.WriteAsync(new byte[1000]);
+                await context.Response.OutputStream.FlushAsync();
+                await Task.Delay(20000);
+            }
+            else if (path != null && File.Exists(path))
             {
                 var bytes = File.ReadAllBytes(path);
                 context.Response.ContentLength64 = bytes.Length;
@@ -101,6 +117,10 @@ public sealed class LocalHttpServer : IDisposable
             else
                 context.Response.StatusCode = _folder == null ? 204 : 404;
             context.Response.Close();
+        }
+        catch
+        {
+            // the client went away
         }
     }
 
