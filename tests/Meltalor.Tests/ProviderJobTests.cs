@@ -9,11 +9,18 @@ public class ProviderJobTests
     static readonly string JumpAgentPath = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/JumpAgent/bin/Debug/net10.0/JumpAgent"));
 
     [Fact]
-    public async Task Jump_StartsAgentAndTalksThroughPipe()
+    public async Task Jump_UpdatesStartsAgentAndTalksThroughPipe()
     {
         var temp = new TempFolder();
-        using var server = new LocalHttpServer(temp.Sub("www"));
-        Environment.SetEnvironmentVariable("MELTALOR_JUMP_PATH", JumpAgentPath);
+        var jump = temp.Sub("jump");
+        foreach (var file in Directory.GetFiles(Path.GetDirectoryName(JumpAgentPath)!))
+            File.Copy(file, Path.Combine(jump, Path.GetFileName(file)));
+        var www = temp.Sub("www");
+        using (var zip = System.IO.Compression.ZipFile.Open(Path.Combine(www, "jump.zip"), System.IO.Compression.ZipArchiveMode.Create))
+            zip.CreateEntry("notes.txt");
+        using var server = new LocalHttpServer(www);
+        File.WriteAllText(Path.Combine(www, "latest.json"), $"{{\"latestVersion\":\"0.1.0\",\"jump_latestVersion\":\"9.0.0\",\"jump_referUrl\":\"{server.Address}jump.zip\"}}");
+        Environment.SetEnvironmentVariable("MELTALOR_JUMP_PATH", Path.Combine(jump, "JumpAgent"));
         Environment.SetEnvironmentVariable("MELTALOR_UPDATE_URI", server.Address + "latest.json");
         try
         {
@@ -22,6 +29,8 @@ public class ProviderJobTests
 
             var started = (await host.Call("jump_start")).GetString();
             Assert.True(started.Contains("Starting..."), started);
+            Assert.Contains("Downloading version: 9.0.0", started);
+            Assert.True(File.Exists(Path.Combine(jump, "notes.txt")));
             for (var i = 0; i < 50 && !(await host.Call("jump_isStarted")).GetBoolean(); i++)
                 await Task.Delay(100);
             Assert.True((await host.Call("jump_isStarted")).GetBoolean());
