@@ -112,13 +112,13 @@ namespace PortableStorage
         }
 
         // Splits a path into the storage that holds its last part and that part's name.
-        private (Storage owner, string name) Resolve(string path)
+        private (Storage owner, string name) Resolve(string path, bool createStorages = false)
         {
             path = (path ?? "").Replace('\\', SeparatorChar);
             var storage = path.StartsWith(SeparatorChar) ? RootStorage : this;
             var parts = path.Split(SeparatorChar, StringSplitOptions.RemoveEmptyEntries);
             for (var i = 0; i < parts.Length - 1; i++)
-                storage = storage.OpenStorageLocal(parts[i], false);
+                storage = storage.OpenStorageLocal(parts[i], createStorages);
             return (storage, parts.Length == 0 ? "" : parts[^1]);
         }
 
@@ -170,7 +170,7 @@ namespace PortableStorage
 
         public Storage OpenStorage(string path, bool createIfNotExists = false)
         {
-            var (owner, name) = Resolve(path);
+            var (owner, name) = Resolve(path, createIfNotExists);
             return name == "" ? owner : owner.OpenStorageLocal(name, createIfNotExists);
         }
 
@@ -209,7 +209,7 @@ namespace PortableStorage
 
         public Storage CreateStorage(string path, bool openIfAlreadyExists = false)
         {
-            var (owner, name) = Resolve(path);
+            var (owner, name) = Resolve(path, true);
             if (owner.FindLocal(name) != null && !openIfAlreadyExists)
                 throw new IOException("Storage already exists: " + path);
             return owner.OpenStorageLocal(name, true);

@@ -28,7 +28,7 @@ public class ExtractorTests
             ["a.txt"] = TempFolder.WriteFile(Path.Combine(folder, "a.txt"), 1000, 1),
             ["empty.dat"] = TempFolder.WriteFile(Path.Combine(folder, "empty.dat"), 0, 2),
             ["sub/big.bin"] = TempFolder.WriteFile(Path.Combine(folder, "sub", "big.bin"), bigSize, 3),
-            ["sub/deep/c.txt"] = TempFolder.WriteFile(Path.Combine(folder, "sub", "deep", "c.txt"), 5000, 4),
+            ["only/deep/c.txt"] = TempFolder.WriteFile(Path.Combine(folder, "only", "deep", "c.txt"), 5000, 4), // a folder holding only a folder
         };
     }
 
