@@ -38,9 +38,12 @@ public class ExtractorTests
             Assert.Equal(file.Value, File.ReadAllBytes(Path.Combine(destination, file.Key)));
     }
 
-    static List<byte[]> ReadPackets(string path)
+    /// <summary>Changes a recording packet by packet.</summary>
+    static void EditPackets(string path, Action<List<byte[]>> edit)
     {
-        return File.ReadAllBytes(path).Chunk(packetLength).ToList();
+        var packets = File.ReadAllBytes(path).Chunk(packetLength).ToList();
+        edit(packets);
+        File.WriteAllBytes(path, packets.SelectMany(x => x).ToArray());
     }
 
     [Fact]
@@ -73,9 +76,7 @@ public class ExtractorTests
         var files = MakeFiles(temp.Sub("pack"));
         var recording = Path.Combine(temp.Sub("rec"), "pack.ts");
         TempFolder.Record(Path.Combine(temp.Path, "pack"), recording);
-        var packets = ReadPackets(recording);
-        packets.RemoveAt(700);
-        File.WriteAllBytes(recording, packets.SelectMany(x => x).ToArray());
+        EditPackets(recording, packets => packets.RemoveAt(700));
 
         var extractor = Extract(Path.Combine(temp.Path, "rec"), temp.Sub("des"));
 
@@ -94,10 +95,11 @@ public class ExtractorTests
         var source = temp.Sub("rec");
         TempFolder.Record(Path.Combine(temp.Path, "pack"), Path.Combine(source, "1.ts"));
         // Two packets of one chunk are lost: parity can't restore them.
-        var packets = ReadPackets(Path.Combine(source, "1.ts"));
-        packets.RemoveAt(500 + 2048);
-        packets.RemoveAt(500);
-        File.WriteAllBytes(Path.Combine(source, "1.ts"), packets.SelectMany(x => x).ToArray());
+        EditPackets(Path.Combine(source, "1.ts"), packets =>
+        {
+            packets.RemoveAt(500 + 2048);
+            packets.RemoveAt(500);
+        });
         var destination = temp.Sub("des");
 
         var first = Extract(source, destination);
@@ -151,10 +153,11 @@ public class ExtractorTests
         var files = new Dictionary<string, byte[]> { ["a.bin"] = TempFolder.WriteFile(Path.Combine(temp.Path, "pack", "a.bin"), 60000, 6) };
         var recording = Path.Combine(temp.Sub("rec"), "pack.ts");
         TempFolder.Record(Path.Combine(temp.Path, "pack"), recording);
-        var packets = ReadPackets(recording);
-        packets[200][1] |= 0x80;
-        packets.Insert(300, new byte[50]);
-        File.WriteAllBytes(recording, packets.SelectMany(x => x).ToArray());
+        EditPackets(recording, packets =>
+        {
+            packets[200][1] |= 0x80;
+            packets.Insert(300, new byte[50]);
+        });
 
         var extractor = Extract(Path.Combine(temp.Path, "rec"), temp.Sub("des"));
 
@@ -174,19 +177,20 @@ public class ExtractorTests
         var source = temp.Sub("rec");
         var recording = Path.Combine(source, "a.ts");
         TempFolder.Record(Path.Combine(temp.Path, "pack"), recording, 0x123);
-        var packets = ReadPackets(recording);
         var random = new Random(8);
-        for (var i = 0; i < packets.Count; i += 3)
+        EditPackets(recording, packets =>
         {
-            var other = new byte[packetLength];
-            random.NextBytes(other);
-            other[0] = 0x47;
-            other[1] = 0x02; // PID 0x200, no TEI
-            other[2] = 0x00;
-            other[4] = 1; // looks like an info packet
-            packets.Insert(i, other);
-        }
-        File.WriteAllBytes(recording, packets.SelectMany(x => x).ToArray());
+            for (var i = 0; i < packets.Count; i += 3)
+            {
+                var other = new byte[packetLength];
+                random.NextBytes(other);
+                other[0] = 0x47;
+                other[1] = 0x02; // PID 0x200, no TEI
+                other[2] = 0x00;
+                other[4] = 1; // looks like an info packet
+                packets.Insert(i, other);
+            }
+        });
         TempFolder.WriteFile(Path.Combine(source, "b.ts"), 5000, 9);
 
         var extractor = Extract(source, temp.Sub("des"));
