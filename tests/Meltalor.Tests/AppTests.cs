@@ -28,10 +28,11 @@ public class AppTests
     public async Task Extract_FromSourceFolderIntoDestination()
     {
         using var host = new AppHost();
+        using var desktop = new DesktopRecorder(host.Temp);
         var files = new Dictionary<string, byte[]> { ["a.bin"] = TempFolder.WriteFile(Path.Combine(host.Temp.Path, "pack", "a.bin"), 50000, 1) };
         TempFolder.Record(Path.Combine(host.Temp.Path, "pack"), Path.Combine(host.Temp.Sub("src"), "rec.ts"));
 
-        await host.Call("set_userSettings", new { value = "{\"autoFindSource\":false}" });
+        await host.Call("set_userSettings", new { value = "{\"autoFindSource\":false,\"autoLaunchContentsExplorer\":true}" });
         await host.Call("selectSource", new { path = Path.Combine(host.Temp.Path, "src") });
         await host.Call("selectDestination", new { path = host.Temp.Sub("des") });
         await host.Call("start");
@@ -45,6 +46,7 @@ public class AppTests
         var summary = await host.Call("statSummary");
         Assert.Equal(1, summary.GetProperty("tsStreamStats")[0].GetProperty("extractedNewFilesCount").GetInt32());
         Assert.Equal(100, (await host.Call("appState")).GetProperty("progressValue").GetInt32());
+        Assert.Equal($"xdg-open {destination}", Assert.Single(await desktop.WaitForCalls(1)));
     }
 
     [Fact]

@@ -84,35 +84,18 @@ public class ProviderJobTests
     public async Task ReportLogAndExplorer_HandOnToDesktopPrograms()
     {
         var temp = new TempFolder();
-        var bin = temp.Sub("bin");
-        var record = Path.Combine(temp.Path, "calls.txt");
-        foreach (var name in new[] { "xdg-email", "xdg-open" })
-        {
-            File.WriteAllText(Path.Combine(bin, name), $"#!/bin/sh\necho {name} \"$@\" >> {record}\n");
-            File.SetUnixFileMode(Path.Combine(bin, name), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        }
-        var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
-        try
-        {
-            using var host = new AppHost(temp);
-            var destination = Path.Combine(temp.Path, "home", "TooshehFiles");
-            File.WriteAllText(Path.Combine(destination, "log.txt"), "log");
-            Packages.Make(Path.Combine(destination, "bpacks"), "news", "News");
-            await host.Call("refreshStorage");
+        using var desktop = new DesktopRecorder(temp);
+        using var host = new AppHost(temp);
+        var destination = Path.Combine(temp.Path, "home", "TooshehFiles");
+        File.WriteAllText(Path.Combine(destination, "log.txt"), "log");
+        Packages.Make(Path.Combine(destination, "bpacks"), "news", "News");
+        await host.Call("refreshStorage");
 
-            await host.Call("reportLog");
-            await host.Call("selectContentItemInExplorer", new { path = "/bpacks/news" });
-            for (var i = 0; i < 50 && (!File.Exists(record) || File.ReadAllLines(record).Length < 2); i++)
-                await Task.Delay(100);
+        await host.Call("reportLog");
+        await host.Call("selectContentItemInExplorer", new { path = "/bpacks/news" });
 
-            var calls = File.ReadAllLines(record);
-            Assert.Contains($"xdg-email --subject Toosheh extraction log --body The extraction log of Broadcast Receiver is attached. --attach {destination}/log.txt support@example.com", calls);
-            Assert.Contains($"xdg-open {destination}/bpacks/news", calls);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("PATH", path);
-        }
+        var calls = await desktop.WaitForCalls(2);
+        Assert.Contains($"xdg-email --subject Toosheh extraction log --body The extraction log of Broadcast Receiver is attached. --attach {destination}/log.txt support@example.com", calls);
+        Assert.Contains($"xdg-open {destination}/bpacks/news", calls);
     }
 }

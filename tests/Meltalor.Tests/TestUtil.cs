@@ -126,3 +126,31 @@ public sealed class LocalHttpServer : IDisposable
 
     public void Dispose() => _listener.Close();
 }
+
+/// <summary>Puts recording scripts for the desktop's programs (xdg-open, xdg-email) first on PATH.</summary>
+public sealed class DesktopRecorder : IDisposable
+{
+    private readonly string _path = Environment.GetEnvironmentVariable("PATH");
+    public string Record { get; }
+
+    public DesktopRecorder(TempFolder temp)
+    {
+        var bin = temp.Sub("bin");
+        Record = Path.Combine(temp.Path, "calls.txt");
+        foreach (var name in new[] { "xdg-email", "xdg-open" })
+        {
+            File.WriteAllText(Path.Combine(bin, name), $"#!/bin/sh\necho {name} \"$@\" >> {Record}\n");
+            File.SetUnixFileMode(Path.Combine(bin, name), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        }
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + _path);
+    }
+
+    public async Task<string[]> WaitForCalls(int count)
+    {
+        for (var i = 0; i < 50 && (!File.Exists(Record) || File.ReadAllLines(Record).Length < count); i++)
+            await Task.Delay(100);
+        return File.Exists(Record) ? File.ReadAllLines(Record) : Array.Empty<string>();
+    }
+
+    public void Dispose() => Environment.SetEnvironmentVariable("PATH", _path);
+}
