@@ -10,6 +10,8 @@ namespace Meltalor.Tests;
 public sealed class AppHost : IDisposable
 {
     private static readonly HttpClient _http = new();
+    /// <summary>The folder that the program makes in a destination whose name lacks its name.</summary>
+    public static string DestinationFolderName => LiApp.appName + "Files";
     public TempFolder Temp { get; }
     public LiLinuxAppProvider Provider { get; private set; }
     public LiApp App => LiApp.Current!;

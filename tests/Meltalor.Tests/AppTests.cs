@@ -38,7 +38,7 @@ public class AppTests
         await host.Call("start");
         await host.WaitForExtraction();
 
-        var destination = Path.Combine(host.Temp.Path, "des", "TooshehFiles");
+        var destination = Path.Combine(host.Temp.Path, "des", AppHost.DestinationFolderName);
         Assert.Equal(files["a.bin"], File.ReadAllBytes(Path.Combine(destination, "a.bin")));
         var status = await host.Call("getExtractionStatus", new { logPosition = "" });
         Assert.Contains("Extraction has been finished.", status.GetProperty("log").GetString());

@@ -27,7 +27,7 @@ public class ContentTests
         using var catalog = new LocalHttpServer(CatalogFolder);
         using var host = new AppHost();
         var catalogUrl = catalog.Address + "catalog.json";
-        Packages.Make(Path.Combine(host.Temp.Path, "home", "TooshehFiles", "bpacks"), "old", "Old news");
+        Packages.Make(Path.Combine(host.Temp.Path, "home", AppHost.DestinationFolderName, "bpacks"), "old", "Old news");
 
         var none = await List(host, catalogUrl, "none");
         Assert.Equal(JsonValueKind.Null, none.GetProperty("remoteEntry").ValueKind);
@@ -56,7 +56,7 @@ public class ContentTests
         host.App.BackpackTracker.EndPoint = tracker.Address + "mp/collect";
         host.App.BackpackTracker.IsEnabled = true;
         var catalogUrl = catalog.Address + "catalog.json";
-        var package = Path.Combine(host.Temp.Path, "home", "TooshehFiles", "bpacks", "news");
+        var package = Path.Combine(host.Temp.Path, "home", AppHost.DestinationFolderName, "bpacks", "news");
 
         await List(host, catalogUrl, "cacheAndFetch");
         await host.Call("syncDowload", new { path = "/bpacks/news", remoteUrl = catalogUrl });
@@ -85,7 +85,7 @@ public class ContentTests
         using var catalog = new LocalHttpServer(www);
         using var host = new AppHost(temp);
         var catalogUrl = catalog.Address + "catalog.json";
-        var partial = Path.Combine(temp.Path, "home", "TooshehFiles", "bpacks", "slow", "hang.bpack.downloading");
+        var partial = Path.Combine(temp.Path, "home", AppHost.DestinationFolderName, "bpacks", "slow", "hang.bpack.downloading");
 
         await List(host, catalogUrl, "cacheAndFetch");
         await host.Call("syncDowload", new { path = "/bpacks/slow", remoteUrl = catalogUrl });
@@ -116,7 +116,7 @@ public class ContentTests
     public async Task DeleteContentItem_RemovesFileAndFolder()
     {
         using var host = new AppHost();
-        var bpacks = Path.Combine(host.Temp.Path, "home", "TooshehFiles", "bpacks");
+        var bpacks = Path.Combine(host.Temp.Path, "home", AppHost.DestinationFolderName, "bpacks");
         var package = Packages.Make(bpacks, "old", "Old news");
         await host.Call("refreshStorage");
 

@@ -102,7 +102,7 @@ public class PageTests
         Assert.DoesNotContain("Install the newer version", buttons);
 
         Assert.Equal(source, (await chromium.Evaluate($"browseTo('{source}', 'source').then(chooseFolder).then(() => document.getElementById('sourceName').textContent)")).GetString());
-        Assert.Equal(destination + "/TooshehFiles", (await chromium.Evaluate($"browseTo('{destination}', 'destination').then(chooseFolder).then(() => document.getElementById('destinationName').textContent)")).GetString());
+        Assert.Equal(destination + "/" + AppHost.DestinationFolderName, (await chromium.Evaluate($"browseTo('{destination}', 'destination').then(chooseFolder).then(() => document.getElementById('destinationName').textContent)")).GetString());
         var log = (await chromium.Evaluate("startExtraction().then(() => document.getElementById('log').textContent)")).GetString();
         Assert.Contains("Extraction has been finished.", log);
 

@@ -1,3 +1,4 @@
+using Meltalor.Extractor.App;
 using System.Diagnostics;
 using Xunit;
 
@@ -58,11 +59,11 @@ public class ProviderJobTests
             using var host = new AppHost(temp);
             Assert.Equal(JsonNull, (await host.Call("checkNewVersion", new { installNewer = false })).ValueKind);
 
-            var updates = Path.Combine(temp.Path, "home", "TooshehFiles", "Updates");
+            var updates = Path.Combine(temp.Path, "home", AppHost.DestinationFolderName, "Updates");
             Directory.CreateDirectory(updates);
-            File.WriteAllText(Path.Combine(updates, "Toosheh-2.0.0.deb"), "");
-            File.WriteAllText(Path.Combine(updates, "Toosheh-3.1.0.txt"), "");
-            File.WriteAllText(Path.Combine(updates, "Toosheh-0.5.0.deb"), "");
+            File.WriteAllText(Path.Combine(updates, LiApp.appName + "-2.0.0.deb"), "");
+            File.WriteAllText(Path.Combine(updates, LiApp.appName + "-3.1.0.txt"), "");
+            File.WriteAllText(Path.Combine(updates, LiApp.appName + "-0.5.0.deb"), "");
             await host.Call("refreshStorage");
             Assert.Equal("2.0.0", (await host.Call("checkNewVersion", new { installNewer = false })).GetString());
             var error = await Assert.ThrowsAsync<InvalidOperationException>(() => host.Call("checkNewVersion", new { installNewer = true }));
@@ -86,7 +87,7 @@ public class ProviderJobTests
         var temp = new TempFolder();
         using var desktop = new DesktopRecorder(temp);
         using var host = new AppHost(temp);
-        var destination = Path.Combine(temp.Path, "home", "TooshehFiles");
+        var destination = Path.Combine(temp.Path, "home", AppHost.DestinationFolderName);
         File.WriteAllText(Path.Combine(destination, "log.txt"), "log");
         Packages.Make(Path.Combine(destination, "bpacks"), "news", "News");
         await host.Call("refreshStorage");
@@ -95,7 +96,7 @@ public class ProviderJobTests
         await host.Call("selectContentItemInExplorer", new { path = "/bpacks/news" });
 
         var calls = await desktop.WaitForCalls(2);
-        Assert.Contains($"xdg-email --subject Toosheh extraction log --body The extraction log of Broadcast Receiver is attached. --attach {destination}/log.txt support@example.com", calls);
+        Assert.Contains($"xdg-email --subject {LiApp.appName} extraction log --body The extraction log of Broadcast Receiver is attached. --attach {destination}/log.txt support@example.com", calls);
         Assert.Contains($"xdg-open {destination}/bpacks/news", calls);
     }
 }
