@@ -21,7 +21,7 @@ public class AppTests
         Assert.Contains("<html", await page.Content.ReadAsStringAsync());
 
         await host.Call("exit");
-        Assert.True(Task.Run(host.Provider.waitForExit).Wait(5000));
+        await Task.Run(host.Provider.waitForExit).WaitAsync(TimeSpan.FromSeconds(5));
     }
 
     [Fact]
