@@ -273,25 +273,21 @@ namespace PortableStorage
             WriteAllBytes(path, (encoding ?? new UTF8Encoding(false)).GetBytes(text));
         }
 
-        public void DeleteStream(string path)
-        {
-            var (owner, name) = Resolve(path);
-            var entry = owner.FindLocal(name);
-            if (entry == null || !entry.IsStream)
-                throw new StorageNotFoundException(owner.ChildUri(name));
-            owner.Invalidate(name);
-            owner.Provider.RemoveStream(entry.Uri);
-            owner.Invalidate(name);
-        }
+        public void DeleteStream(string path) => Remove(path, true);
 
-        public void DeleteStorage(string path)
+        public void DeleteStorage(string path) => Remove(path, false);
+
+        private void Remove(string path, bool isStream)
         {
             var (owner, name) = Resolve(path);
             var entry = owner.FindLocal(name);
-            if (entry == null || entry.IsStream)
+            if (entry == null || entry.IsStream != isStream)
                 throw new StorageNotFoundException(owner.ChildUri(name));
             owner.Invalidate(name);
-            owner.Provider.RemoveStorage(entry.Uri);
+            if (isStream)
+                owner.Provider.RemoveStream(entry.Uri);
+            else
+                owner.Provider.RemoveStorage(entry.Uri);
             owner.Invalidate(name);
         }
 

@@ -48,8 +48,7 @@ public class Ga4Tracker
         var events = new List<Ga4MeasurementEvent> { measurementEvent };
         if (tagEvent.IsFirstVisit)
         {
-            var firstVisit = (Ga4MeasurementEvent)measurementEvent.Clone();
-            events.Insert(0, new Ga4MeasurementEvent { Name = "first_visit", Parameters = firstVisit.Parameters });
+            events.Insert(0, new Ga4MeasurementEvent { Name = "first_visit", Parameters = new Dictionary<string, object>(measurementEvent.Parameters) });
         }
 
         var payload = new Ga4MeasurementPayload

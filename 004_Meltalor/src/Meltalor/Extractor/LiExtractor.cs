@@ -48,6 +48,7 @@ namespace Meltalor.Extractor {
 		readonly Dictionary<string, LiStreamController> controllers = new Dictionary<string, LiStreamController>();
 		readonly HashSet<string> completedStreams = new HashSet<string>();
 		readonly List<LiFatFolder> fatFolders = new List<LiFatFolder>();
+		readonly HashSet<string> loadedFats = new HashSet<string>();
 
 		LiTsStreamStat tsStat;
 		HashSet<string> streamFats;
@@ -186,7 +187,7 @@ namespace Meltalor.Extractor {
 
 			if (pid == 0) {
 				stream.Position = start;
-				readPackets(stream, packetLength, findPid);
+				readPackets(stream, packetLength, findPid, false);
 			}
 
 			stream.Position = start;
@@ -194,22 +195,23 @@ namespace Meltalor.Extractor {
 			isFirstBox = true;
 			lastCounter = -1;
 			streamFats = new HashSet<string>();
-			readPackets(stream, packetLength, addTsPacket);
+			readPackets(stream, packetLength, addTsPacket, true);
 			if (box != null) flushBox(true);
 			tsStat.newFatCount = streamFats.Count;
 		}
 
 		/// <summary>
 		/// Reads the packets one by one; after a lost sync it goes on from the next sync byte. The
-		/// handler returns false to stop.
+		/// handler returns false to stop; countSyncLoss is off for the PID search, which reads the
+		/// same packets again.
 		/// </summary>
-		void readPackets(Stream stream, int packetLength, Func<TsPacket, bool> handler) {
+		void readPackets(Stream stream, int packetLength, Func<TsPacket, bool> handler, bool countSyncLoss) {
 			var preHeaderLength = packetLength - TsPacket.packetLength;
 			var buf = new byte[packetLength];
 			int count = 0;
 			while (stream.ReadAtLeast(buf, packetLength, false) == packetLength) {
 				if (buf[preHeaderLength] != TsPacket.syncValue) {
-					if (handler == addTsPacket) tsStat.tsPacketSyncLossCount++;
+					if (countSyncLoss) tsStat.tsPacketSyncLossCount++;
 					int b = 0;
 					while (buf[preHeaderLength] != TsPacket.syncValue && (b = stream.ReadByte()) != -1) {
 						Array.Copy(buf, 1, buf, 0, packetLength - 1);
@@ -334,7 +336,7 @@ namespace Meltalor.Extractor {
 		#region Clusters
 		void addInfo(LiFatFile descriptor) {
 			if (descriptor == null) return;
-			streamFats.Add(descriptor.name + Convert.ToBase64String(descriptor.checksum));
+			streamFats.Add(fatKey(descriptor));
 			if (descriptor.isSame(fatFile)) return;
 
 			saveControllers();
@@ -350,6 +352,10 @@ namespace Meltalor.Extractor {
 			fatClusterCount = LiCluster.calcClusterCount(descriptor.size);
 			fatController = new LiStreamController(logger, privateStorage, descriptor);
 			if (fatController.streamInfo.isCompleted) loadFat();
+		}
+
+		static string fatKey(LiFatFile descriptor) {
+			return descriptor.name + Convert.ToBase64String(descriptor.checksum);
 		}
 
 		void addCluster(uint clusterNumber, byte[] buffer) {
@@ -432,7 +438,7 @@ namespace Meltalor.Extractor {
 		void loadFat() {
 			var fatFolder = new LiFatFolder();
 			fatFolder.deserialize(XDocument.Parse(privateStorage.ReadAllText(fatFile.name)).Root);
-			if (!fatFolders.Any(x => x.name == fatFolder.name && x.files.Count == fatFolder.files.Count)) {
+			if (loadedFats.Add(fatKey(fatFile))) {
 				LiStreamStatBuilder.updateStreamSats(stat.storageStat, fatFolder, desStorage, true);
 				fatFolders.Add(fatFolder);
 			}
