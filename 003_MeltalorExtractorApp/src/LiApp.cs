@@ -555,7 +555,7 @@ namespace Meltalor.Extractor.App
             BlockNetworkAccess();
             if (!String.IsNullOrEmpty(path))
             {
-                SourceUri = new Uri(path);
+                SourceUri = new Uri(new Uri(path).AbsoluteUri);
                 return;
             }
 

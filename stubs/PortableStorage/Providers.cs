@@ -27,23 +27,25 @@ namespace PortableStorage.Providers
             return new StorageRoot(new FileStorgeProvider(path), storageOptions);
         }
 
-        public Uri Uri => new(_path);
+        public Uri Uri => FileUri(_path);
         public string Name => System.IO.Path.GetFileName(PathUtil.RemoveLastSeparator(_path));
         public bool IsGetEntriesBySearchPatternFast => true;
         public bool IsGetEntryUriByNameFast => true;
 
         private string Child(string name) => System.IO.Path.Combine(_path, name);
+        /// <summary>An absolute file:/// URI, so that it reads back as the same folder once written as text.</summary>
+        private static Uri FileUri(string path) => new(new Uri(path).AbsoluteUri);
 
         public CreateStorageResult CreateStorage(string name)
         {
             Directory.CreateDirectory(Child(name));
-            return new CreateStorageResult { Uri = new Uri(Child(name)) };
+            return new CreateStorageResult { Uri = FileUri(Child(name)) };
         }
 
         public CreateStreamResult CreateStream(string name, StreamAccess access, StreamShare share, int bufferSize)
         {
             var stream = new FileStream(Child(name), FileMode.Create, (FileAccess)(access + 1), (FileShare)share, Math.Max(bufferSize, 1));
-            return new CreateStreamResult { Uri = new Uri(Child(name)), Stream = stream };
+            return new CreateStreamResult { Uri = FileUri(Child(name)), Stream = stream };
         }
 
         public void RemoveStorage(Uri uri) => Directory.Delete(uri.LocalPath, true);
@@ -56,7 +58,7 @@ namespace PortableStorage.Providers
                 Directory.Move(uri.LocalPath, desPath);
             else
                 File.Move(uri.LocalPath, desPath, true);
-            return new Uri(desPath);
+            return FileUri(desPath);
         }
 
         public void SetAttributes(Uri uri, StreamAttributes attributes) => File.SetAttributes(uri.LocalPath, (FileAttributes)attributes);
@@ -65,7 +67,7 @@ namespace PortableStorage.Providers
         {
             return new DirectoryInfo(_path).EnumerateFileSystemInfos(searchPattern ?? "*").Select(x => new StorageEntryBase
             {
-                Uri = new Uri(x.FullName),
+                Uri = FileUri(x.FullName),
                 Name = x.Name,
                 IsStorage = x is DirectoryInfo,
                 LastWriteTime = x.LastWriteTime,

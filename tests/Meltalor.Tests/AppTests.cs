@@ -53,13 +53,24 @@ public class AppTests
     public async Task Settings_KeptInSettingsJsonAcrossStarts()
     {
         using var host = new AppHost();
+        var file = TempFolder.WriteFile(Path.Combine(host.Temp.Path, "pack", "a.bin"), 50000, 1);
+        TempFolder.Record(Path.Combine(host.Temp.Path, "pack"), Path.Combine(host.Temp.Sub("src"), "rec.ts"));
 
-        await host.Call("set_userSettings", new { value = "{\"autoDeleteSourceFiles\":true,\"cultureName\":\"en\"}" });
+        await host.Call("set_userSettings", new { value = "{\"autoDeleteSourceFiles\":true,\"autoFindSource\":false,\"cultureName\":\"en\"}" });
+        await host.Call("selectSource", new { path = Path.Combine(host.Temp.Path, "src") });
+        await host.Call("selectDestination", new { path = host.Temp.Sub("des") });
         host.Restart();
 
         var settings = await host.Call("get_userSettings");
         Assert.True(settings.GetProperty("autoDeleteSourceFiles").GetBoolean());
         Assert.Equal("en", settings.GetProperty("cultureName").GetString());
+        var state = await host.Call("appState");
+        var destination = Path.Combine(host.Temp.Path, "des", AppHost.DestinationFolderName);
+        Assert.Equal(Path.Combine(host.Temp.Path, "src"), state.GetProperty("sourceName").GetString());
+        Assert.Equal(destination, state.GetProperty("destinationName").GetString());
+        await host.Call("start");
+        await host.WaitForExtraction();
+        Assert.Equal(file, File.ReadAllBytes(Path.Combine(destination, "a.bin")));
     }
 
     [Fact]
