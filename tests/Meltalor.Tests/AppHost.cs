@@ -40,6 +40,19 @@ public sealed class AppHost : IDisposable
 
     public Task<JsonElement> Call(string member, object args = null) => Call(Address, member, args);
 
+    /// <summary>The folder that the program extracts into once "des" is chosen.</summary>
+    public string DestinationPath => Path.Combine(Temp.Path, "des", DestinationFolderName);
+
+    /// <summary>Records a one-file pack into "src", then chooses "src" and "des" by path as the page's folder browser does; returns the file's bytes.</summary>
+    public async Task<byte[]> ChooseRecordedSourceAndDestination()
+    {
+        var file = TempFolder.WriteFile(Path.Combine(Temp.Path, "pack", "a.bin"), 50000, 1);
+        TempFolder.Record(Path.Combine(Temp.Path, "pack"), Path.Combine(Temp.Sub("src"), "rec.ts"));
+        await Call("selectSource", new { path = Path.Combine(Temp.Path, "src") });
+        await Call("selectDestination", new { path = Temp.Sub("des") });
+        return file;
+    }
+
     public async Task WaitForExtraction()
     {
         for (var i = 0; i < 300 && (await Call("appState")).GetProperty("is_extracting").GetBoolean() | i == 0; i++)

@@ -29,17 +29,14 @@ public class AppTests
     {
         using var host = new AppHost();
         using var desktop = new DesktopRecorder(host.Temp);
-        var files = new Dictionary<string, byte[]> { ["a.bin"] = TempFolder.WriteFile(Path.Combine(host.Temp.Path, "pack", "a.bin"), 50000, 1) };
-        TempFolder.Record(Path.Combine(host.Temp.Path, "pack"), Path.Combine(host.Temp.Sub("src"), "rec.ts"));
 
         await host.Call("set_userSettings", new { value = "{\"autoFindSource\":false,\"autoLaunchContentsExplorer\":true}" });
-        await host.Call("selectSource", new { path = Path.Combine(host.Temp.Path, "src") });
-        await host.Call("selectDestination", new { path = host.Temp.Sub("des") });
+        var file = await host.ChooseRecordedSourceAndDestination();
         await host.Call("start");
         await host.WaitForExtraction();
 
-        var destination = Path.Combine(host.Temp.Path, "des", AppHost.DestinationFolderName);
-        Assert.Equal(files["a.bin"], File.ReadAllBytes(Path.Combine(destination, "a.bin")));
+        var destination = host.DestinationPath;
+        Assert.Equal(file, File.ReadAllBytes(Path.Combine(destination, "a.bin")));
         var status = await host.Call("getExtractionStatus", new { logPosition = "" });
         Assert.Contains("Extraction has been finished.", status.GetProperty("log").GetString());
         Assert.Equal(1, status.GetProperty("stat").GetProperty("newCompletedStreamCount").GetInt32());
@@ -53,24 +50,20 @@ public class AppTests
     public async Task Settings_KeptInSettingsJsonAcrossStarts()
     {
         using var host = new AppHost();
-        var file = TempFolder.WriteFile(Path.Combine(host.Temp.Path, "pack", "a.bin"), 50000, 1);
-        TempFolder.Record(Path.Combine(host.Temp.Path, "pack"), Path.Combine(host.Temp.Sub("src"), "rec.ts"));
 
         await host.Call("set_userSettings", new { value = "{\"autoDeleteSourceFiles\":true,\"autoFindSource\":false,\"cultureName\":\"en\"}" });
-        await host.Call("selectSource", new { path = Path.Combine(host.Temp.Path, "src") });
-        await host.Call("selectDestination", new { path = host.Temp.Sub("des") });
+        var file = await host.ChooseRecordedSourceAndDestination();
         host.Restart();
 
         var settings = await host.Call("get_userSettings");
         Assert.True(settings.GetProperty("autoDeleteSourceFiles").GetBoolean());
         Assert.Equal("en", settings.GetProperty("cultureName").GetString());
         var state = await host.Call("appState");
-        var destination = Path.Combine(host.Temp.Path, "des", AppHost.DestinationFolderName);
         Assert.Equal(Path.Combine(host.Temp.Path, "src"), state.GetProperty("sourceName").GetString());
-        Assert.Equal(destination, state.GetProperty("destinationName").GetString());
+        Assert.Equal(host.DestinationPath, state.GetProperty("destinationName").GetString());
         await host.Call("start");
         await host.WaitForExtraction();
-        Assert.Equal(file, File.ReadAllBytes(Path.Combine(destination, "a.bin")));
+        Assert.Equal(file, File.ReadAllBytes(Path.Combine(host.DestinationPath, "a.bin")));
     }
 
     [Fact]
