@@ -1,4 +1,5 @@
 using Makaretu.Dns;
+using System.Net;
 
 namespace Meltalor.Extractor.App;
 
@@ -85,7 +86,10 @@ public class LiMdnsHostFinder : LiHostFinder
         var found = false;
         foreach (var srv in records.OfType<SRVRecord>().Where(x => matchServiceName(x.Name.Labels[0])))
         {
-            var address = records.OfType<ARecord>().FirstOrDefault(x => x.Name == srv.Target)?.Address;
+            // a message lists a host's addresses in no fixed order: pick one the same way each time,
+            // one that isn't loopback first, so that the host is listed once and reachable
+            var address = records.OfType<ARecord>().Where(x => x.Name == srv.Target).Select(x => x.Address)
+                .OrderBy(IPAddress.IsLoopback).ThenBy(x => x.ToString()).FirstOrDefault();
             if (address == null)
                 continue;
             addHost(new LiHostInfo { name = srv.Name.Labels[0], ip = address.ToString(), port = srv.Port });

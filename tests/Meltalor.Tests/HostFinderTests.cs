@@ -18,7 +18,7 @@ public class HostFinderTests
         return null;
     }
 
-    // The finder keeps one host per address, and every finder here answers from 127.0.0.1, so
+    // The finder keeps one host per address, and every finder here answers from the same addresses, so
     // each step has a single advertiser.
     [Fact]
     public async Task BroadcastMode_AdvertisesServerAndDiscoverHostsFindsOthers()
