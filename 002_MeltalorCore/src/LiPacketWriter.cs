@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Meltalor.Core {
     /// <summary>
@@ -46,7 +47,7 @@ namespace Meltalor.Core {
 
         Stream stream;
         
-        readonly ILogger logger;
+        readonly ILogger logger = NullLogger.Instance;
         int counter;
         int dropppedPacketCount;
 
@@ -62,8 +63,7 @@ namespace Meltalor.Core {
         public bool genloss { get; set; }
 
         /// <summary>
-        /// Only this constructor sets logger, so Dispose and genloss logging need an instance built
-        /// through it.
+        /// Only this constructor sets a logger; the other one logs nothing.
         /// </summary>
         public LiPacketWriter(Stream stream, int desPID, ILogger logger) : this(stream, desPID, defaultBlockCountWitoutParity, defaultBlockLength) {
             this.logger = logger; 

@@ -66,7 +66,7 @@ namespace Meltalor.Core {
                 DateTime dtResult;
                 // A modifiedTime that does not parse becomes DateTime.MinValue rather than an
                 // error.
-                DateTime.TryParse(modifiedTimeAttribute.Value, out dtResult);
+                DateTime.TryParse(modifiedTimeAttribute.Value, null, System.Globalization.DateTimeStyles.RoundtripKind, out dtResult);
                 modifiedTime = dtResult;
             }
             completedClustersCount = UInt32.Parse(element.Attribute("completedClustersCount").Value);
@@ -75,7 +75,7 @@ namespace Meltalor.Core {
             // If completedTime is missing or invalid, the field keeps its previous value.
             if (comTimeAttribute != null) {
                 DateTime dtResult;
-                if (DateTime.TryParse(comTimeAttribute.Value, out dtResult)) {
+                if (DateTime.TryParse(comTimeAttribute.Value, null, System.Globalization.DateTimeStyles.RoundtripKind, out dtResult)) {
                     completedTime = dtResult;
                 }
             }

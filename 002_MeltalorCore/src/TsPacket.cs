@@ -46,8 +46,8 @@ namespace Meltalor.Core {
             int preHeaderLength = isM2TS ? packetLengthEx - packetLength : 0;
             //read preHeader
             _preHeader = new byte[preHeaderLength];
-            if (_preHeader.Length != 0 && stream.Read(_preHeader, 0, _preHeader.Length) != _preHeader.Length) {
-                throw new EndOfStreamException();
+            if (_preHeader.Length != 0) {
+                stream.ReadExactly(_preHeader, 0, _preHeader.Length);
             }
             //read header
             _header = new byte[headerLength];
@@ -59,16 +59,12 @@ namespace Meltalor.Core {
             if (_header[0] != syncValue) {
                 throw new TsPacketSyncLossException();
             }
-            if (stream.Read(_header, 1, _header.Length - 1) != _header.Length - 1) {
-                throw new EndOfStreamException();
-            }
+            stream.ReadExactly(_header, 1, _header.Length - 1);
             //read payload
             _payload = new byte[payloadLength];
-            // A single Read may return fewer bytes on some streams, and that is reported here as
-            // end of stream.
-            if (stream.Read(_payload, 0, _payload.Length) != _payload.Length) {
-                throw new EndOfStreamException();
-            }
+            // A single Read may return fewer bytes on some streams, so it reads until the payload is
+            // full; only the stream's end throws EndOfStreamException.
+            stream.ReadExactly(_payload, 0, _payload.Length);
         }
 
         public byte[] buffer {

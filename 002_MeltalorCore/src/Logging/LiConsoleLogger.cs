@@ -25,20 +25,21 @@ namespace Meltalor.Core.Logging {
             // The count is kept per logger instance, and a suppressed repeat is reported only when
             // the next different message arrives.
             var message = formatter(state, exception) + "\r\n";
+            var repeatNotice = "";
             // Remove identical Messages
             if (_lastMessage == message) {
                 _lastMessageCounter++;
                 return;
             } else if (_lastMessageCounter > 0) {
                 // This line uses "\n", while each message itself ends in "\r\n".
-                message = string.Format("Last message repeated {0} times.\n{1}",
-                        _lastMessageCounter, message);
+                repeatNotice = string.Format("Last message repeated {0} times.\n",
+                        _lastMessageCounter);
             }
 
             _lastMessage = message;
             _lastMessageCounter = 0;
 
-            string usedMessage = message;
+            string usedMessage = repeatNotice + message;
             // Only warning and higher get a level prefix and a color; other levels print plain
             // text.
             if (logLevel == LogLevel.Error || logLevel == LogLevel.Critical || logLevel == LogLevel.Warning) {

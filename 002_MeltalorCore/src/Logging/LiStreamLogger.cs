@@ -23,19 +23,20 @@ namespace Meltalor.Core.Logging {
 
         public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter) {
             var message = formatter(state, exception) + "\r\n";
+            var repeatNotice = "";
             // Remove identical Messages
             if (_lastMessage == message) {
                 _lastMessageCounter++;
                 return;
             } else if (_lastMessageCounter > 0) {
-                message = string.Format("Last message repeated {0} times.\n{1}",
-                        _lastMessageCounter, message);
+                repeatNotice = string.Format("Last message repeated {0} times.\n",
+                        _lastMessageCounter);
             }
 
             _lastMessage = message;
             _lastMessageCounter = 0;
 
-            var usedMessage = message;
+            var usedMessage = repeatNotice + message;
             // Levels other than Information get a level prefix; for RTL text a right-to-left
             // embedding mark is placed before it.
             if (logLevel != LogLevel.Information) {
