@@ -1,3 +1,4 @@
+using Meltalor.Core;
 using Meltalor.Extractor;
 using Meltalor.Extractor.Stat;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -118,6 +119,30 @@ public class ExtractorTests
         Assert.Equal(3, newStat.extractedOldFilesCount);
         Assert.Equal(1, second.stat.newCompletedStreamCount);
         Assert.Equal(3, second.stat.oldCompletedStreamCount);
+    }
+
+    [Fact]
+    public void StreamController_SavedMapMarksOnlyClustersOnDiskAtOffsetsPastFourGigabytes()
+    {
+        using var temp = new TempFolder();
+        var cluster = new byte[177];
+        new Random(10).NextBytes(cluster);
+        const uint far = 25_000_000; // starts past 4 GiB
+        var partial = Path.Combine(temp.Path, "big.bin.!li");
+        using (var controller = new LiStreamController(NullLogger.Instance, FileStorgeProvider.CreateStorage(temp.Path), new LiFatFile { name = "big.bin", size = 5_000_000_000, checksum = new byte[20] }))
+        {
+            controller.addCluster(0, cluster);
+            controller.addCluster(far, cluster);
+            controller.save();
+            // what a crash now would leave: the saved map marks both clusters
+            Assert.Equal(far * 177L + 177, new FileInfo(partial).Length);
+        }
+
+        using var file = File.OpenRead(partial);
+        file.Position = far * 177L;
+        var read = new byte[177];
+        file.ReadExactly(read);
+        Assert.Equal(cluster, read);
     }
 
     [Fact]

@@ -14,15 +14,14 @@ public class Ga4MeasurementEvent : ICloneable
 
     
     /// <summary>
-    /// Copies the parameters into a case-insensitive dictionary, so keys that differ only in case
-    /// make the copy throw. Values stay shared.
+    /// Copies the parameters with their own key comparer. Values stay shared.
     /// </summary>
     public object Clone()
     {
         return new Ga4MeasurementEvent
         {
             Name = Name,
-            Parameters = new Dictionary<string, object>(Parameters, StringComparer.OrdinalIgnoreCase)
+            Parameters = new Dictionary<string, object>(Parameters, Parameters.Comparer)
         };
     }
 }

@@ -240,8 +240,8 @@ namespace Meltalor.Extractor
                 {
                     tracks.Add(getTrackUsagePercent("tsPacketTEICountPercent", stat.tsPacketTEICountPercent, true));
                 }
-                // On the new-stats path the batch is sent only inside this block. If there are no
-                // streams or no stream size, nothing collected above is sent.
+                // The completed-file figures are added only when there are streams with a size; the
+                // batch is sent either way.
                 if (stat.totalStreamCount > 0 && stat.totalStreamsSize > 0)
                 {
                     tracks.Add(getTrackUsageMB("totalCompletedFilesSize", stat.totalCompletedStreamsSize));
@@ -260,8 +260,8 @@ namespace Meltalor.Extractor
                     tracks.Add(getTrackUsagePercent("incompletedFilesSizePercent", stat.incompletedStreamsSizePercent));
                     tracks.Add(getTrackUsageCount("incompletedFileCount", stat.incompletedStreamCount));
                     tracks.Add(getTrackUsagePercent("incompletedFileCountPercent", stat.incompletedStreamCountPercent));
-                    trackActions(tracks.ToArray());
                 }
+                trackActions(tracks.ToArray());
             }
         }
     }

@@ -92,7 +92,7 @@ namespace Meltalor.Extractor {
 			if (_clusterMap[(int)clusterNumber]) return;
 
 			// Clusters are 177 bytes each, so cluster 3 starts at byte 531.
-			var index = clusterNumber * 177;
+			var index = (long)clusterNumber * 177;
 			if (incompleteStream.Position != index) incompleteStream.Position = index;
 			// The last cluster is cut to the bytes left before size: with size 400, cluster 2 at
 			// 354 writes only 46 bytes.
@@ -154,6 +154,9 @@ namespace Meltalor.Extractor {
 				storage.Rename(inCompleteStreamName, streamName);
 				extractedStorageEntry = storage.GetEntry(streamName);
 			} else {
+				// The clusters still in the write buffer reach the file before the map that marks
+				// them is saved.
+				incompleteStream.Flush();
 				var mapdata = LiUtil.BitArray_GetBuffer(_clusterMap);
 				liPrivateStorage.WriteAllBytes(clusterMapStreamName, mapdata);
 			}

@@ -17,6 +17,6 @@ namespace Meltalor.Extractor {
 		/// <summary>
 		/// Listed without the leading dot.
 		/// </summary>
-		public static string[] partialPlayableExtensions=new string[] { "ts", "mpg", "mpeg", "mpeg2", "mpeg4", "avi", "mp4", "wmv", "wma", "mov", "webm", "divx", "flv", "f4v", "dts", "mkv", "flac", "mp3", "acc", "ac3", "ogg", "oga", "ogm", "ogv", "vob", "wav", "jpg", "jpeg" };
+		public static string[] partialPlayableExtensions=new string[] { "ts", "mpg", "mpeg", "mpeg2", "mpeg4", "avi", "mp4", "wmv", "wma", "mov", "webm", "divx", "flv", "f4v", "dts", "mkv", "flac", "mp3", "aac", "ac3", "ogg", "oga", "ogm", "ogv", "vob", "wav", "jpg", "jpeg" };
 	}
 }

@@ -216,7 +216,7 @@ public class LiExtractStat : ILiXmlSerializable
 			totalPacketCount += item.packetCount;
 			// Data size is estimated as 177 bytes per cluster, so 1000 clusters give 177000 bytes
 			// before the clamp below.
-			totalDataSize += item.clusterCount * 177;
+			totalDataSize += (long)item.clusterCount * 177;
 			tsPacketSyncLossCount += item.tsPacketSyncLossCount;
 			tsPacketTEICount += item.tsPacketTEICount;
 			packetMissedCount += item.packetMissedCount;

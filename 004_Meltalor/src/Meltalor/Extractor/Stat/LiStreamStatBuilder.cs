@@ -53,7 +53,7 @@ class LiStreamStatBuilder
 			// load stream info to get old data size in a target storage
 			var streamInfo = LiStreamInfoController.loadStreamInfo(storage, streamName);
 			if (streamInfo == null && storage.StreamExists(streamName))
-				streamInfo = LiStreamInfoController.loadStreamInfo(storage, streamName);
+				streamInfo = LiStreamInfoController.createStreamInfo(storage, streamName, false);
 			// Completed bytes count only when the saved checksum matches the FAT file, so a
 			// changed source file restarts at zero.
 			if ((streamInfo != null) && LiUtil.isEqual(streamInfo.checksum, fatFile.checksum))
