@@ -321,9 +321,10 @@ namespace Meltalor.ContentExplorer
 
 
                 // The remote storage is rebuilt only when the uri changes, so repeated browsing of
-                // one catalog reuses its cache.
+                // one catalog reuses its cache; the one it replaces is released.
                 if (_remoteStorageUri != uri || _remoteStorage == null)
                 {
+                    _remoteStorage?.Dispose();
                     _remoteStorage = RemoteStorageProvider.CreateStorage(new Uri(uri), new StorageOptions() { CacheTimeout = 0xFFFFFF });
                     _remoteStorageUri = uri;
                 }
@@ -379,7 +380,8 @@ namespace Meltalor.ContentExplorer
                     subEntries = fsEntriesQueue.ToArray();
                     Array.Sort(subEntries, (a, b) => (a.isFolder != b.isFolder) ? (a.isFolder ? -1 : 1) : string.Compare(a.name, b.name));
                 }
-                catch (Exception)
+                // A folder that can't be listed or read fails the listing instead of showing as empty.
+                catch (Exception ex) when (ex.GetBaseException() is not (IOException or UnauthorizedAccessException))
                 {
                 }
             }
@@ -546,7 +548,7 @@ namespace Meltalor.ContentExplorer
                 return _publickKey;
             if (storage.Parent == this.storage)
             {
-                fsEntry = readStorageFsEntry(storage, true, false);
+                fsEntry = readStorageFsEntry(storage.Parent, true, false);
                 return fsEntry?.publicKey ?? bestPublicKey ?? _publickKey;
             }
             return findStoragePublicKey(storage.Parent, bestPublicKey);
