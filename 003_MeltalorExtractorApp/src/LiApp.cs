@@ -19,6 +19,7 @@ using Meltalor.ContentExplorer;
 using Meltalor.Core.Logging;
 using DirectSp;
 using Ga4.Ga4Tracking;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 using System.Text.RegularExpressions;
@@ -156,7 +157,7 @@ namespace Meltalor.Extractor.App
 
         private ILogger CreateExtractorLogger()
         {
-            _extractLogStream = new PortableStorage.BufferedStream(AppStorage.CreateStream(logStreamName, StreamShare.ReadWrite), 4096, leaveOpen: true);
+            _extractLogStream = new PortableStorage.BufferedStream(AppStorage.CreateStream(logStreamName, StreamShare.ReadWrite), 4096, leaveOpen: false);
             _extractLogStreamMem = new MemoryStream();
 
 			using var loggerFactory = LoggerFactory.Create(builder =>
@@ -266,7 +267,7 @@ namespace Meltalor.Extractor.App
                 try
                 {
                     CheckFullNetworkAccess();
-                    var s = Provider.openStorageByUri(DestinationUri!);
+                    using var s = Provider.openStorageByUri(DestinationUri!);
                     return s.GetFreeSpace();
                 }
                 catch
@@ -510,6 +511,7 @@ namespace Meltalor.Extractor.App
             curVersion = LiExtractorUtil.findVersionInFileName(entry.Name!)!;
             if (installNewer)
             {
+                BlockNetworkAccess();
                 if (!Provider.is_installPackageSupported)
                     throw new NotSupportedException(GetString(LiStringId.msg_foundNewVersionInstallNotSupported));
 
@@ -611,7 +613,8 @@ namespace Meltalor.Extractor.App
 			}
 			CheckAndPromptFinderResult(finder);
 
-            return finder.recommendedStorage.Uri;
+            // TS files at a drive's root pass the check when nothing is recommended; their drive is the source.
+            return finder.recommendedStorage?.Uri ?? finder.tsRootEntries[0].Parent.Uri;
         }
 
 		public void selectDestination(string? path = null)
@@ -661,6 +664,7 @@ namespace Meltalor.Extractor.App
 			Tracker.TrackAction("selectDestinationInDevice_btn");
 		}
 
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		public void start()
         {
             CheckFullNetworkAccess();
@@ -703,6 +707,7 @@ namespace Meltalor.Extractor.App
             AppStorage = null!;
             InitStorage(DestinationUri, true);
 
+            IsStarted = true;
             Task.Factory.StartNew(() => StartTask(AppStorage), TaskCreationOptions.LongRunning);
         }
 
@@ -718,7 +723,7 @@ namespace Meltalor.Extractor.App
                 extractorLogger.LogInformation($"UserAgent: {ExtractorTracker.UserAgent}");
 
                 extractorLogger.LogInformation("Listing TS stream ...");
-                var tsStorage = Provider.openStorageByUri(SourceUri!);
+                using var tsStorage = Provider.openStorageByUri(SourceUri!);
                 tsStorage.ClearCache(true);
 
                 var finder = new LiWiseTsFileFinder(_applogger, appName);
@@ -815,7 +820,7 @@ namespace Meltalor.Extractor.App
             }
             finally
             {
-                _lastRuntimeStat = _extractor.runtimeStat;
+                _lastRuntimeStat = _extractor?.runtimeStat;
                 _extractor?.Dispose();
                 _extractor = null;
             }
@@ -1017,16 +1022,19 @@ namespace Meltalor.Extractor.App
 
 		public void syncDowload(string path, string remoteUrl)
 		{
+            CheckFullNetworkAccess();
 			ProcessContentItem(path, remoteUrl, RemoteViewMode.cacheAndFetch, true);
 		}
 
 		public void syncStop(string path)
 		{
+            CheckFullNetworkAccess();
             ContentExplorer.syncStop(path);
 		}
 
 		public void syncCancel(string path)
 		{
+            CheckFullNetworkAccess();
 			ContentExplorer.syncCancel(path);
 		}
 
@@ -1124,7 +1132,7 @@ namespace Meltalor.Extractor.App
 
 		private Uri GetBestDestFolder(Uri uri)
 		{
-			var rootStorage = Provider.openStorageByUri(uri, true);
+			using var rootStorage = Provider.openStorageByUri(uri, true);
 			if ((uri.ToString().IndexOf(appName, StringComparison.OrdinalIgnoreCase) == -1 &&
 				 uri.ToString().IndexOf(Title, StringComparison.OrdinalIgnoreCase) == -1) || SourceUri == uri)
 			{

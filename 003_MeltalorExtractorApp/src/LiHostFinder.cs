@@ -95,7 +95,7 @@ public abstract class LiHostFinder : IDisposable
             throw new Exception("the name of the host does not match to the rule!");
 
         hostInfo = (LiHostInfo)hostInfo.Clone();
-        hostInfo.name = hostInfo.name.Split('-')[1];
+        hostInfo.name = hostInfo.name.Substring(_serviceNamePrefix.Length);
 
         lock (objectLock)
         {

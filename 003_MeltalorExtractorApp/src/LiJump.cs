@@ -98,7 +98,7 @@ class LiJump
         startInfo.UseShellExecute = true;
         if (OperatingSystem.IsWindows()) startInfo.Verb = "runas"; // elevation is Windows-only; elsewhere Process.Start refuses a verb
 
-        var process = new Process();
+        using var process = new Process();
         process.StartInfo = startInfo;
         if (!process.Start())
             throw new Exception("Could not run jump!");
@@ -132,7 +132,7 @@ class LiJump
         }
 
         Log("Starting...");
-        SendRequest("start");
+        SendRequest("start").Wait();
 
         return statusMessage;
     }
@@ -161,12 +161,18 @@ class LiJump
             using (WebClient client = new WebClient())
             {
                 var zipFile = Path.GetTempFileName();
-                using (var zipStream = await httpClient.GetStreamAsync(LiApp.Current.OnlineVersion.jump_referUrl))
-                using (var fs = File.Create(zipFile))
-                    await zipStream.CopyToAsync(fs);
-                
-                ZipFile.ExtractToDirectory(zipFile, Path.GetDirectoryName(_jumpFilePath), true);
-                File.Delete(zipFile);
+                try
+                {
+                    using (var zipStream = await httpClient.GetStreamAsync(LiApp.Current.OnlineVersion.jump_referUrl))
+                    using (var fs = File.Create(zipFile))
+                        await zipStream.CopyToAsync(fs);
+
+                    ZipFile.ExtractToDirectory(zipFile, Path.GetDirectoryName(_jumpFilePath), true);
+                }
+                finally
+                {
+                    File.Delete(zipFile);
+                }
             }
         }
         finally
@@ -181,7 +187,7 @@ class LiJump
             return null;
 
         Log("Stopping...");
-        SendRequest("stop");
+        SendRequest("stop").Wait();
 
         return statusMessage;
     }

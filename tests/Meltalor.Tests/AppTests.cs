@@ -1,3 +1,4 @@
+using Meltalor.Extractor.App;
 using System.Net;
 using Xunit;
 
@@ -47,6 +48,21 @@ public class AppTests
     }
 
     [Fact]
+    public async Task SelectSourceAuto_TakesTheDriveWithRecordingsAndStartExtractsThem()
+    {
+        using var host = new AppHost();
+        var drive = host.Temp.Sub("media/usb");
+        var file = TempFolder.WriteFile(Path.Combine(host.Temp.Path, "pack", "a.bin"), 50000, 1);
+        TempFolder.Record(Path.Combine(host.Temp.Path, "pack"), Path.Combine(drive, "rec.ts")); // its name doesn't mention the program
+
+        await host.Call("selectSourceAuto");
+        Assert.Equal(drive, (await host.Call("appState")).GetProperty("sourceName").GetString());
+        await host.Call("start");
+        await host.WaitForExtraction();
+        Assert.Equal(file, File.ReadAllBytes(Path.Combine(host.Temp.Path, "home", AppHost.DestinationFolderName, "a.bin")));
+    }
+
+    [Fact]
     public async Task Settings_KeptInSettingsJsonAcrossStarts()
     {
         using var host = new AppHost();
@@ -89,12 +105,19 @@ public class AppTests
         using var host = new AppHost();
         var remote = host.Address.Replace("127.0.0.1", TestNetwork.OtherAddress);
 
+        var updates = Path.Combine(host.Temp.Path, "home", AppHost.DestinationFolderName, "Updates");
+        Directory.CreateDirectory(updates);
+        File.WriteAllText(Path.Combine(updates, LiApp.appName + "-2.0.0.deb"), "");
+
         await host.Call("set_userSettings", new { value = "{\"broadcastMode\":\"readOnly\"}" });
         var state = await Retry(() => AppHost.Call(remote, "appState"));
         Assert.False(state.GetProperty("is_localRequest").GetBoolean());
         var blocked = await Assert.ThrowsAsync<InvalidOperationException>(() => AppHost.Call(remote, "reportLog"));
         Assert.Equal("This is not available to a remote caller.", blocked.Message);
         await Assert.ThrowsAsync<InvalidOperationException>(() => AppHost.Call(remote, "statSummary"));
+        Assert.Equal("2.0.0", (await AppHost.Call(remote, "checkNewVersion", new { installNewer = false })).GetString());
+        Assert.Equal(blocked.Message, (await Assert.ThrowsAsync<InvalidOperationException>(() => AppHost.Call(remote, "checkNewVersion", new { installNewer = true }))).Message);
+        Assert.Equal(blocked.Message, (await Assert.ThrowsAsync<InvalidOperationException>(() => AppHost.Call(remote, "syncDowload", new { path = "/bpacks/news", remoteUrl = "http://127.0.0.1:1/catalog.json" }))).Message);
 
         await host.Call("set_userSettings", new { value = "{\"broadcastMode\":\"full\"}" });
         await AppHost.Call(remote, "statSummary");

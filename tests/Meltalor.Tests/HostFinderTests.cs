@@ -31,7 +31,7 @@ public class HostFinderTests
         await host.Call("set_userSettings", new { value = "{\"broadcastMode\":\"readOnly\"}" });
         var found = await Find(other, port);
         Assert.NotNull(found);
-        Assert.Equal(" " + Environment.MachineName, found.name);
+        Assert.Equal(Environment.MachineName, found.name);
         Assert.Equal($"http://{found.ip}:{port}", found.link);
 
         await host.Call("set_userSettings", new { value = "{\"broadcastMode\":\"disabled\"}" });
@@ -42,6 +42,6 @@ public class HostFinderTests
             await Task.Delay(100);
             hosts = await host.Call("discoverHosts");
         }
-        Assert.Equal(" other", hosts.EnumerateArray().Single(x => x.GetProperty("port").GetInt32() == 4321).GetProperty("name").GetString());
+        Assert.Equal("other", hosts.EnumerateArray().Single(x => x.GetProperty("port").GetInt32() == 4321).GetProperty("name").GetString());
     }
 }
