@@ -46,9 +46,7 @@ namespace Meltalor.Core {
             int preHeaderLength = isM2TS ? packetLengthEx - packetLength : 0;
             //read preHeader
             _preHeader = new byte[preHeaderLength];
-            if (_preHeader.Length != 0) {
-                stream.ReadExactly(_preHeader, 0, _preHeader.Length);
-            }
+            stream.ReadExactly(_preHeader, 0, _preHeader.Length);
             //read header
             _header = new byte[headerLength];
             // The sync byte is read alone so that a lost sync is reported before the rest of the

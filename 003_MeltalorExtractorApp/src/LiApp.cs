@@ -713,7 +713,6 @@ namespace Meltalor.Extractor.App
 
         private void StartTask(Storage desStorage)
         {
-            IsStarted = true;
             ILogger? extractorLogger = null;
 
             try
