@@ -5,7 +5,7 @@ using Xunit;
 namespace Meltalor.Tests;
 
 [Collection("app")]
-public class ProviderJobTests
+public class ProviderTests
 {
     static readonly string JumpAgentPath = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/JumpAgent/bin/Debug/net10.0/JumpAgent"));
 
