@@ -49,7 +49,7 @@ namespace Meltalor.Core {
         
         readonly ILogger logger = NullLogger.Instance;
         int counter;
-        int dropppedPacketCount;
+        int droppedPacketCount;
 
         /// <summary>
         /// data packets writen per box
@@ -165,14 +165,13 @@ namespace Meltalor.Core {
             tsPacket.payload = packet.buffer;
 
             tsPacket.continuity_counter = counter;
-            tsPacket.payload = packet.buffer;
 
             // Test mode drops about one packet in blockLength*3 while still advancing the counter,
             // which leaves a detectable gap.
             if (genloss && rnd.Next(blockLength*3) == 0)
             {
-                dropppedPacketCount++;
-                logger.LogInformation("Counter {0} has been dropped for test. Total: {1} ", counter, dropppedPacketCount);
+                droppedPacketCount++;
+                logger.LogInformation("Counter {0} has been dropped for test. Total: {1} ", counter, droppedPacketCount);
             }
             else
             {
@@ -209,7 +208,7 @@ namespace Meltalor.Core {
                 boxCount * (ulong)blockLength,
                 100 / blockCountWithParity
             );
-            logger.LogInformation("Dropped TsPacketCount: {0} ", dropppedPacketCount);
+            logger.LogInformation("Dropped TsPacketCount: {0} ", droppedPacketCount);
         }
     }
 }

@@ -5,8 +5,8 @@ namespace Meltalor.Core {
         public static string removeLastSeperator(string path) {
             // Both separator styles are accepted; the index found on the normalized copy is then
             // applied to the original string.
-            string path0 = path.Replace('\\', '/');
-            if (path0.Length > 0 && path0[path0.Length - 1] == '/') {
+            string normalizedPath = path.Replace('\\', '/');
+            if (normalizedPath.Length > 0 && normalizedPath[normalizedPath.Length - 1] == '/') {
                 return path.Substring(0, path.Length - 1);
             }
             return path;
@@ -17,8 +17,8 @@ namespace Meltalor.Core {
                 return string.Empty;
             }
             path = removeLastSeperator(path);
-            string path0 = path.Replace('\\', '/');
-            int index = path0.LastIndexOf('/');
+            string normalizedPath = path.Replace('\\', '/');
+            int index = normalizedPath.LastIndexOf('/');
             // A path without a separator has no directory, so the result is an empty string.
             if (index == -1) {
                 index = 0;
@@ -38,8 +38,8 @@ namespace Meltalor.Core {
         }
 
         public static string getFileName(string path) {
-            string path0 = path.Replace('\\', '/');
-            int index = path0.LastIndexOf('/') + 1;
+            string normalizedPath = path.Replace('\\', '/');
+            int index = normalizedPath.LastIndexOf('/') + 1;
             return path.Substring(index);
         }
 

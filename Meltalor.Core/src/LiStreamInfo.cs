@@ -23,7 +23,7 @@ namespace Meltalor.Core {
                     // Before completion the size is estimated at 177 bytes per cluster; once
                     // completed, the exact size is used so the partial last cluster is not
                     // over-counted.
-                    return (long)completedClustersCount * 177;
+                    return (long)completedClustersCount * LiCluster.clusterLength;
                 }
                 return size;
             }

@@ -66,14 +66,14 @@ namespace Meltalor.Core {
             if (a == b) {
                 return true;
             }
-            if (((a == null) || (b == null))) {
+            if (a == null || b == null) {
                 return false;
             }
-            if ((a.Length != b.Length)) {
+            if (a.Length != b.Length) {
                 return false;
             }
-            for (int i = 0; (i < a.Length); i = (i + 1)) {
-                if ((!object.Equals(a[i], b[i]))) {
+            for (int i = 0; i < a.Length; i++) {
+                if (!object.Equals(a[i], b[i])) {
                     return false;
                 }
             }
@@ -81,10 +81,8 @@ namespace Meltalor.Core {
         }
 
         public static byte[] getStorageEntryHash(StorageEntry storageEntry) {
-            using (SHA1 sha1 = SHA1.Create()) {
-                using (Stream stream = storageEntry.Parent.OpenStreamRead(storageEntry.Name)) {
-                    return getStreamHash(stream);
-                }
+            using (Stream stream = storageEntry.Parent.OpenStreamRead(storageEntry.Name)) {
+                return getStreamHash(stream);
             }
         }
 

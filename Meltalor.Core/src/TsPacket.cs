@@ -89,8 +89,8 @@ namespace Meltalor.Core {
         /// PID is 13 bits: the low 5 bits of header[1] and all of header[2]; values above 0x1FFF
         /// are not masked.
         /// </summary>
-        public int PID { get { return (header[2] | ((header[1] & 31) << 8)); } set { header[1] &= 0xE0; header[1] |= (byte)((value) >> 8); header[2] = (byte)(((value) & 0xFF)); } }
-        public int scrambling_control { get { return (header[3] & 0xC0) >> 6; } set { header[3] &= 0x3F; header[3] |= (byte)((value << 6)); } }
+        public int PID { get { return (header[2] | ((header[1] & 31) << 8)); } set { header[1] &= 0xE0; header[1] |= (byte)(value >> 8); header[2] = (byte)(value & 0xFF); } }
+        public int scrambling_control { get { return (header[3] & 0xC0) >> 6; } set { header[3] &= 0x3F; header[3] |= (byte)(value << 6); } }
         public bool adaptation_field_exist { get { return (header[3] & 0x20) != 0; } set { header[3] |= 0x20; if (!value) header[3] ^= 0x20; } }
         public bool contains_payload { get { return (header[3] & 0x10) != 0; } set { header[3] |= 0x10; if (!value) header[3] ^= 0x10; } }
         /// <summary>
