@@ -58,8 +58,8 @@ public class ExtractResultTracker
     {
         // This is the digit count minus one, so 3400 gives 3 and a divisor of 1000.
         int digit = value.ToString(CultureInfo.InvariantCulture).Length - 1;
-        long digitNum = (long)(1 * Math.Pow(10, digit));
-        float valueDigit = ((float)value) / digitNum;
+        long digitNum = (long)Math.Pow(10, digit);
+        float valueDigit = (float)value / digitNum;
 
         if (valueDigit == 0)
             return 0;
@@ -68,12 +68,12 @@ public class ExtractResultTracker
             return digitNum;
 
         if (valueDigit < 2.5)
-            return (2 * digitNum);
+            return 2 * digitNum;
 
         if (valueDigit < 7.5)
-            return (5 * digitNum);
+            return 5 * digitNum;
 
-        return (10 * digitNum);
+        return 10 * digitNum;
     }
 
     /// <summary>
@@ -97,14 +97,14 @@ public class ExtractResultTracker
 
         // Math.Round rounds halves to even, so 25 gives 20 and 35 gives 40.
         if (value > 10)
-            return ((int)Math.Round(value / 10)) * 10;
+            return (int)Math.Round(value / 10) * 10;
 
         // The value is truncated first, so 4.9 is rounded as 4 and gives 5.
         if (value > 1)
             return round_Currency((long)value);
 
         if (value >= 0.01f && includeDecimal)
-            return (round_Currency((long)(value * 100)) / 100f);
+            return round_Currency((long)(value * 100)) / 100f;
 
         if (value >= 0.001f && includeDecimal)
             return 0.001f;

@@ -131,7 +131,7 @@ namespace Meltalor.Extractor {
 			}
 
 			foreach (var fatFolder in fatFolders) {
-				LiStreamStatBuilder.updateStreamSats(stat.storageStat, fatFolder, desStorage, false);
+				LiStreamStatBuilder.updateStreamStats(stat.storageStat, fatFolder, desStorage, false);
 			}
 			var streamStats = stat.storageStat.getStreamStatsRecursive();
 			stat.recalc(streamStats.Sum(x => x.sizeTotal), streamStats.Count);
@@ -167,7 +167,7 @@ namespace Meltalor.Extractor {
 		#region Packets
 		void readStream(StorageEntry entry) {
 			using var stream = new System.IO.BufferedStream(entry.OpenStreamRead(), 1 << 20);
-			var head = new byte[192 * 4];
+			var head = new byte[TsPacket.packetLengthEx * 4];
 			var headLength = stream.ReadAtLeast(head, head.Length, false);
 			int packetLength = 0;
 			for (int i = 0; i < TsPacket.packetLengthEx && packetLength == 0; i++) {
@@ -439,7 +439,7 @@ namespace Meltalor.Extractor {
 			var fatFolder = new LiFatFolder();
 			fatFolder.deserialize(XDocument.Parse(privateStorage.ReadAllText(fatFile.name)).Root);
 			if (loadedFats.Add(fatKey(fatFile))) {
-				LiStreamStatBuilder.updateStreamSats(stat.storageStat, fatFolder, desStorage, true);
+				LiStreamStatBuilder.updateStreamStats(stat.storageStat, fatFolder, desStorage, true);
 				fatFolders.Add(fatFolder);
 			}
 

@@ -92,11 +92,11 @@ namespace Meltalor.Extractor {
 			if (_clusterMap[(int)clusterNumber]) return;
 
 			// Clusters are 177 bytes each, so cluster 3 starts at byte 531.
-			var index = (long)clusterNumber * 177;
+			var index = (long)clusterNumber * LiCluster.clusterLength;
 			if (incompleteStream.Position != index) incompleteStream.Position = index;
 			// The last cluster is cut to the bytes left before size: with size 400, cluster 2 at
 			// 354 writes only 46 bytes.
-			incompleteStream.Write(buffer, 0, (int)Math.Min(177L, streamInfo.size - incompleteStream.Position));
+			incompleteStream.Write(buffer, 0, (int)Math.Min(LiCluster.clusterLength, streamInfo.size - incompleteStream.Position));
 			_clusterMap[(int)clusterNumber] = true;
 			streamInfo.completedClustersCount++;
 			isDirty = true;

@@ -66,7 +66,6 @@ namespace Meltalor.Extractor {
 				logger?.LogWarning($"Could not process streamNames of {storage.Uri}. Message: {ex}");
 			}
 			foreach (var name in entries.Where(x => x.IsStorage).Select(x => x.Name)) {
-				name.ToLower();
 				// Folders whose names match are searched even after the depth limit runs out, so a
 				// chain of matching folders is followed with no bound.
 				if (checkTitles(name) || (deepLevel > 0)) {
@@ -102,8 +101,8 @@ namespace Meltalor.Extractor {
 		public Storage recommendedStorage {
 			get {
 				foreach (var item in tsEntries) {
-					var pStorage = item.Parent;
-					if (pStorage != null && checkTitles(pStorage.Name)) return pStorage.Parent ?? pStorage;
+					var parentStorage = item.Parent;
+					if (parentStorage != null && checkTitles(parentStorage.Name)) return parentStorage.Parent ?? parentStorage;
 					if (checkTitles(item.Name)) return item.Parent;
 				}
 				return null;

@@ -216,7 +216,7 @@ public class LiExtractStat : ILiXmlSerializable
 			totalPacketCount += item.packetCount;
 			// Data size is estimated as 177 bytes per cluster, so 1000 clusters give 177000 bytes
 			// before the clamp below.
-			totalDataSize += (long)item.clusterCount * 177;
+			totalDataSize += (long)item.clusterCount * LiCluster.clusterLength;
 			tsPacketSyncLossCount += item.tsPacketSyncLossCount;
 			tsPacketTEICount += item.tsPacketTEICount;
 			packetMissedCount += item.packetMissedCount;
@@ -257,9 +257,9 @@ public class LiExtractStat : ILiXmlSerializable
 		var xStreamStats = new XElement("tsStreamStats");
 		element.Add(xStreamStats);
 		foreach (var streamStat in tsStreamStats) {
-			var xTStreamStat = new XElement("tsStreamStat");
-			xStreamStats.Add(xTStreamStat);
-			streamStat.serialize(xTStreamStat);
+			var xTsStreamStat = new XElement("tsStreamStat");
+			xStreamStats.Add(xTsStreamStat);
+			streamStat.serialize(xTsStreamStat);
 		}
 
 		var xStorageStat = new XElement("storageStat");

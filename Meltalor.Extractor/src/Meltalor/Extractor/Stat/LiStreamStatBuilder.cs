@@ -8,7 +8,7 @@ namespace Meltalor.Extractor.Stat;
 // and calculates count of data that is retrieved in a previous time
 class LiStreamStatBuilder
 {
-	public static void updateStreamSats(LiStorageStat storageStat, LiFatFolder fatFolder, Storage storage,
+	public static void updateStreamStats(LiStorageStat storageStat, LiFatFolder fatFolder, Storage storage,
 		bool asOldData) {
 		// loop for files
 		foreach (var fatFile in fatFolder.files) {
@@ -38,13 +38,13 @@ class LiStreamStatBuilder
 				: null;
 			// With no matching target storage, the recursion still records the sizes but reports
 			// zero completed bytes.
-			updateStreamSats(stat, fatBranchFolder, subStorage, asOldData);
+			updateStreamStats(stat, fatBranchFolder, subStorage, asOldData);
 		}
 	}
 
 	private static void update(LiStorageStat storageStat, LiFatFile fatFile, Storage storage, bool asOldData) {
 		// skip lifat files
-		if (LiPath.getExtension(fatFile.name) == ".lifat") return;
+		if (LiPath.getExtension(fatFile.name) == LiStreamExtension.fatStreamExtension) return;
 
 		// get the file size in a target storage
 		var streamName = fatFile.name;

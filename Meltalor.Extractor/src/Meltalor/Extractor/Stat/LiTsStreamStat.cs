@@ -104,14 +104,10 @@ namespace Meltalor.Extractor.Stat
         {
             element.SetAttributeValue("streamName", streamName);
             element.SetAttributeValue("streamSize", streamSize);
-            // DateTime is a value type, so this test is always true and modifiedTime is written
-            // even when it was never set.
-            if (modifiedTime != null)
-            {
-                // "o" is the round-trip format, for example 2020-01-02T03:04:05.0000000, which
-                // keeps the ticks and the Kind for parsing back.
-                element.SetAttributeValue("modifiedTime", modifiedTime.ToString("o"));
-            }
+            // "o" is the round-trip format, for example 2020-01-02T03:04:05.0000000, which keeps
+            // the ticks and the Kind for parsing back; modifiedTime is written even when it was
+            // never set.
+            element.SetAttributeValue("modifiedTime", modifiedTime.ToString("o"));
             element.SetAttributeValue("isM2TS", isM2TS);
 
             element.SetAttributeValue("firstSyncOffset", firstSyncOffset);
@@ -156,9 +152,7 @@ namespace Meltalor.Extractor.Stat
         /// </summary>
         public void deserialize(XElement element)
         {
-            XAttribute attr = null;
-
-            attr = element.Attribute("streamName");
+            var attr = element.Attribute("streamName");
             if (attr != null)
             {
                 streamName = attr.Value;
@@ -180,14 +174,6 @@ namespace Meltalor.Extractor.Stat
                 modifiedTime = value;
             }
 
-            attr = element.Attribute("isM2TS");
-            if (attr != null)
-            {
-                bool.TryParse(attr.Value, out bool value);
-                isM2TS = value;
-            }
-
-            // Reads isM2TS a second time with the same result as the block above.
             attr = element.Attribute("isM2TS");
             if (attr != null)
             {
