@@ -67,7 +67,7 @@ namespace Meltalor.ContentExplorer
         private StorageRoot _remoteStorage;
         private string _remoteStorageUri;
         readonly bool _autoCloseStorage;
-        readonly string _publickKey;
+        readonly string _publicKey;
         readonly DownloadManager _downloadManager;
         ChannelProviderFactory _channelProviderFactory;
         object _deleteObject = new object();
@@ -78,7 +78,7 @@ namespace Meltalor.ContentExplorer
             this.storage = options.Storage;
             this._channelProviderFactory = new ChannelProviderFactory();
             this._autoCloseStorage = options.AutoCloseStorage;
-            this._publickKey = options.PublicKey;
+            this._publicKey = options.PublicKey;
             _downloadManager = new DownloadManager(new DownloadManagerOptions()
             {
                 Storage = options.Storage,
@@ -100,7 +100,7 @@ namespace Meltalor.ContentExplorer
                     tracker.Track(new Ga4TagEvent() { EventName = "file_download_completed", 
                         Properties = new Dictionary<string, object>()
                         {
-                            { "page_location", Path.GetFileName(fileName) },
+                            { Ga4TagProperties.PageLocation, fileName },
                             { "download_duration", (int)e.DownloadController.DownloadDuration }
                         } }, null);
                 }
@@ -162,8 +162,8 @@ namespace Meltalor.ContentExplorer
 
 
             // get channel info
-            var cannelProvider = _channelProviderFactory.CreateChannelProvider(contentItem);
-            contentItem.Channels = cannelProvider.Channels;
+            var channelProvider = _channelProviderFactory.CreateChannelProvider(contentItem);
+            contentItem.Channels = channelProvider.Channels;
 
 
             return contentItem;
@@ -172,7 +172,7 @@ namespace Meltalor.ContentExplorer
         {
             var localEntry = contentItem.localEntry;
             var remoteEntry = contentItem.remoteEntry;
-            var _items = new List<LiContentItem>();
+            var items = new List<LiContentItem>();
 
             if (localEntry == null && remoteEntry == null)
                 throw new StorageNotFoundException(new Uri("path://" + localPath));
@@ -208,7 +208,7 @@ namespace Meltalor.ContentExplorer
                                 localEntry = entry
                             };
                             compareContentItem(subContentItem, Storage.PathCombine(localPath, subContentItem.localEntry.name), isRemoteFound);
-                            _items.Add(subContentItem);
+                            items.Add(subContentItem);
                         }
             }
             if (remoteEntry != null)
@@ -242,19 +242,19 @@ namespace Meltalor.ContentExplorer
                             downloadStatus = (localSubEntry != null) ? _downloadManager.GetItem(localSubEntryPath) : null
                         };
                         compareContentItem(subContentItem, localSubEntryPath, isRemoteFound);
-                        _items.Add(subContentItem);
+                        items.Add(subContentItem);
                     }
 
                 // A parent stays "same" only if every child compared equal. One differing or
                 // missing child marks the whole folder remoteIsNewer.
-                if (_items.Any(x => x.syncState != LiSyncState.same))
+                if (items.Any(x => x.syncState != LiSyncState.same))
                     contentItem.syncState = LiSyncState.remoteIsNewer;
 
                 // A folder's diff size is the sum over its children. For example, children of 10
                 // and 25 bytes give 35. A file reports its full remote size.
-                contentItem.remoteDiffSize = (remoteEntry.isFolder) ? _items.Sum(x=> x.remoteDiffSize) : remoteEntry.size;
+                contentItem.remoteDiffSize = (remoteEntry.isFolder) ? items.Sum(x=> x.remoteDiffSize) : remoteEntry.size;
             }
-            contentItem.items = _items.ToArray();
+            contentItem.items = items.ToArray();
             contentItem.path = localPath;
             // sort
             Array.Sort(contentItem.items, (a, b) =>
@@ -487,7 +487,7 @@ namespace Meltalor.ContentExplorer
         }
         static LiFsEntry readStorageFsEntry(Storage storage, bool returnNullOnError, bool local = true)
         {
-            var metaPath = local ? folder_info : folder_info;
+            var metaPath = local ? folder_info_local : folder_info;
             try
             {
                 var fsEntry = JsonSerializer.Deserialize<LiFsEntry>(storage.ReadAllText(metaPath));
@@ -545,11 +545,11 @@ namespace Meltalor.ContentExplorer
             if (fsEntry?.publicKey != null)
                 return fsEntry.publicKey;
             if (storage.Parent == null)
-                return _publickKey;
+                return _publicKey;
             if (storage.Parent == this.storage)
             {
                 fsEntry = readStorageFsEntry(storage.Parent, true, false);
-                return fsEntry?.publicKey ?? bestPublicKey ?? _publickKey;
+                return fsEntry?.publicKey ?? bestPublicKey ?? _publicKey;
             }
             return findStoragePublicKey(storage.Parent, bestPublicKey);
         }
@@ -631,7 +631,7 @@ namespace Meltalor.ContentExplorer
 
             // A folder signed with the explorer's own key records this write as its most recent
             // info time.
-            if (newData.publicKey == _publickKey)
+            if (newData.publicKey == _publicKey)
             {
                 newData.recentFolderInfoTime = newData.lastWriteTime;
                 storage.WriteAllText(folder_info, JsonSerializer.Serialize(newData));
@@ -663,9 +663,8 @@ namespace Meltalor.ContentExplorer
 
         static byte[] getHash(StorageEntry storageEntry)
         {
-            using (var sha = SHA1.Create())
-                using (var stream = storageEntry.OpenStreamRead())
-                    return getHash(stream);
+            using (var stream = storageEntry.OpenStreamRead())
+                return getHash(stream);
         }
         static byte[] getHash(Stream stream)
         {
@@ -690,13 +689,13 @@ namespace Meltalor.ContentExplorer
         {
             // The download record is looked up before Cancel, so a path that exists only as a
             // download is treated as handled and not as an error.
-            var localPath = _downloadManager.GetItem(path);
+            var downloadItem = _downloadManager.GetItem(path);
 
             _downloadManager.Cancel(path);
 
             if (!storage.TryGetEntry(path, out var entry))
             {
-                if (localPath != null)
+                if (downloadItem != null)
                     return;
 
                 else
@@ -745,7 +744,7 @@ namespace Meltalor.ContentExplorer
 
         public void syncDowload(string path, string remoteUri, string remotePath)
         {
-            tracker.Track(new Ga4TagEvent() { EventName = "file_download", Properties = new Dictionary<string, object>() { { "page_location", Path.GetFileName(path) }, { "file_name", Path.GetFileName(path) } } }, null);
+            tracker.Track(new Ga4TagEvent() { EventName = "file_download", Properties = new Dictionary<string, object>() { { Ga4TagProperties.PageLocation, Path.GetFileName(path) }, { "file_name", Path.GetFileName(path) } } }, null);
 
             // A depth of 1000 builds the full tree, so every outdated descendant is synced.
             var contentItem = getContentItem(path, remoteUri, remotePath, RemoteViewMode.cacheAndFetch, 1000);
@@ -778,7 +777,7 @@ namespace Meltalor.ContentExplorer
             {
                 // An existing local file is removed before the download is queued, so the new copy
                 // does not mix with the old one.
-                if (_storage.TryGetEntry(remoteEntryCustomData.localPath, out var entry))
+                if (_storage.TryGetEntry(remoteEntryCustomData.localPath, out _))
                     _storage.DeleteStream(remoteEntryCustomData.localPath);
 
                 _downloadManager.Add(remoteEntryCustomData.localPath, remoteEntryCustomData.uri, true);

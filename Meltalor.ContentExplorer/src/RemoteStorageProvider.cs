@@ -110,7 +110,7 @@ namespace Meltalor.ContentExplorer
 
         private async Task<StorageEntryBase[]> GetEntriesAsync()
         {
-            var entires = new List<StorageEntryBase>();
+            var entries = new List<StorageEntryBase>();
 
             try
             {
@@ -125,12 +125,12 @@ namespace Meltalor.ContentExplorer
                 {
                     foreach (var item in fsEntry.entries)
                     {
-                        entires.Add(new StorageEntryBase
+                        entries.Add(new StorageEntryBase
                         {
                             IsStorage = item.isFolder,
                             LastWriteTime = item.lastWriteTime == DateTime.MinValue ? DateTime.Now : item.lastWriteTime,
                             Name = item.name,
-                            Uri = item.uri != null ? new Uri(uri, item.uri) : new Uri(this.Uri, item.isFolder ? Storage.PathCombine(item.name, "bpack_meta.json") : item.name),
+                            Uri = item.uri != null ? new Uri(uri, item.uri) : new Uri(this.Uri, item.isFolder ? Storage.PathCombine(item.name, LiContentExplorer.folder_info) : item.name),
                             Attributes = StreamAttributes.Normal,
                             Size = item.size
                         });
@@ -139,11 +139,11 @@ namespace Meltalor.ContentExplorer
 
                 // The listing itself is always exposed as bpack_meta.json, so callers can open it
                 // like any file.
-                entires.Add(new StorageEntryBase
+                entries.Add(new StorageEntryBase
                 {
                     IsStorage = false,
                     LastWriteTime = DateTime.Today,
-                    Name = "bpack_meta.json",
+                    Name = LiContentExplorer.folder_info,
                     Uri = uri,
                     Attributes = StreamAttributes.Normal,
                     Size = response.Content.Headers.ContentLength ?? 0
@@ -154,18 +154,18 @@ namespace Meltalor.ContentExplorer
                 using var responseStream = GetFakeStreamForErrorMetaData(ex);
                 this._localFsEntryBytes = responseStream.ToArray();               
 
-                entires.Add(new StorageEntryBase
+                entries.Add(new StorageEntryBase
                 {
                     IsStorage = false,
                     LastWriteTime = DateTime.Today,
-                    Name = "bpack_meta.json",
+                    Name = LiContentExplorer.folder_info,
                     Uri = this.Uri,
                     Attributes = StreamAttributes.Normal,
                     Size = this._localFsEntryBytes.Length
                 });
             }
 
-            return entires.ToArray();
+            return entries.ToArray();
         }
 
         /// <summary>
@@ -219,13 +219,12 @@ namespace Meltalor.ContentExplorer
 
             // Any bpack_meta.json path returns the cached listing, whatever the rest of the URI
             // is.
-            if (this._localFsEntryBytes != null && (Path.GetFileName(uri.AbsolutePath) == "bpack_meta.json"))
+            if (this._localFsEntryBytes != null && (Path.GetFileName(uri.AbsolutePath) == LiContentExplorer.folder_info))
             {
                 return new MemoryStream(this._localFsEntryBytes);
             }
 
-            var responseTask = httpClient.GetStreamAsync(uri);
-            return responseTask.Result;
+            return httpClient.GetStreamAsync(uri).Result;
         }
 
         public void Dispose()

@@ -22,7 +22,7 @@ public class ChannelProvider : IChannelProvider
     {
         get
         {
-            var _channels = new List<string>();
+            var channels = new List<string>();
 
             foreach (var item in _contentItem.items)
             {
@@ -30,9 +30,9 @@ public class ChannelProvider : IChannelProvider
                 {
                     foreach (var ch in item.localEntry.contentInfo.channels)
                     {
-                        if (_channels.IndexOf(ch) == -1)
+                        if (channels.IndexOf(ch) == -1)
                         {
-                            _channels.Add(ch);
+                            channels.Add(ch);
                         }
                     }
                 }
@@ -41,15 +41,15 @@ public class ChannelProvider : IChannelProvider
                 {
                     foreach (var ch in item.remoteEntry.contentInfo.channels)
                     {
-                        if (_channels.IndexOf(ch) == -1)
+                        if (channels.IndexOf(ch) == -1)
                         {
-                            _channels.Add(ch);
+                            channels.Add(ch);
                         }
                     }
                 }
             }
 
-            return _channels.ToArray();
+            return channels.ToArray();
         }
     }
 }
