@@ -217,9 +217,7 @@ namespace Meltalor.Extractor.App
         {
             get
             {
-                AssemblyName assemblyName = new AssemblyName(typeof(LiApp).GetTypeInfo().Assembly.FullName!);
-                Version version = assemblyName.Version!;
-                return version;
+                return new AssemblyName(typeof(LiApp).GetTypeInfo().Assembly.FullName!).Version!;
             }
         }
 
@@ -501,9 +499,9 @@ namespace Meltalor.Extractor.App
             if (!rootStorage.StorageExists("Updates"))
                 return null;
 
-            var safesStorage = rootStorage.OpenStorage("Updates");
+            var updatesStorage = rootStorage.OpenStorage("Updates");
             var curVersion = AssemblyVersion;
-            var entry = LiExtractorUtil.findLatestVersion(safesStorage, Provider.packageExtenstions.Select(x => "*" + appName + "*." + x), curVersion);
+            var entry = LiExtractorUtil.findLatestVersion(updatesStorage, Provider.packageExtenstions.Select(x => "*" + appName + "*." + x), curVersion);
 
             if (entry == null)
                 return null;
@@ -785,7 +783,7 @@ namespace Meltalor.Extractor.App
         private LiExtractStat StartTaskImp(ILogger extractorLogger, StorageEntry[] tsStorageEntries, Storage desStorage)
         {
             extractorLogger.LogInformation("Extraction has been started...");
-            var t1 = DateTime.Now;
+            var extractStartTime = DateTime.Now;
 
             try
             {
@@ -812,7 +810,7 @@ namespace Meltalor.Extractor.App
 					Tracker.Ga4Tracker.Track(new Ga4TagEvent
 					{
 						EventName = "extract_end",
-						Properties = new Dictionary<string, object>() { { "event_value", (long)(DateTime.Now - t1).TotalSeconds }, { "duration", (long)(DateTime.Now - t1).TotalSeconds } }
+						Properties = new Dictionary<string, object>() { { "event_value", (long)(DateTime.Now - extractStartTime).TotalSeconds }, { "duration", (long)(DateTime.Now - extractStartTime).TotalSeconds } }
                     });
 
                 return _extractor.stat;
@@ -884,11 +882,11 @@ namespace Meltalor.Extractor.App
             if (userSetting.TryGetProperty("desStorageSameAsSrcStorage", out var propDesStorageSameAsSrcStorage))
                 Settings.userSettings.desStorageSameAsSrcStorage = propDesStorageSameAsSrcStorage.GetBoolean();
 
-            if (userSetting.TryGetProperty("broadcastMode", out var propbroadcastMode2))
-                this.BroadcastMode = Enum.Parse<LiUserSettings.BroadcastMode>(propbroadcastMode2.GetString()??"disabled");
+            if (userSetting.TryGetProperty("broadcastMode", out var propBroadcastMode))
+                this.BroadcastMode = Enum.Parse<LiUserSettings.BroadcastMode>(propBroadcastMode.GetString()??"disabled");
 
-            if (userSetting.TryGetProperty("sendAnonymousUsage", out var prop1))
-                this.SendAnonymousUsage = prop1.GetBoolean();
+            if (userSetting.TryGetProperty("sendAnonymousUsage", out var propSendAnonymousUsage))
+                this.SendAnonymousUsage = propSendAnonymousUsage.GetBoolean();
 
             if (userSetting.TryGetProperty("testCode", out var testCode))
                 Settings.userSettings.testCode = testCode.GetInt32();
@@ -994,14 +992,14 @@ namespace Meltalor.Extractor.App
             try
             {
                 logStream = isMemStream? _extractLogStreamMem: AppStorage.OpenStreamRead(logStreamName);
-                lock (logStream!)
+                lock (logStream)
                 {
                     var backupPosition = logStream.Position;
                     logStream.Position = logOffset;
                     logStream.ReadByte();
                     logStream.Position = logOffset;
-                    string log = new StreamReader(logStream!).ReadToEnd();
-                    nextLogOffset = (int)logStream.Position;
+                    string log = new StreamReader(logStream).ReadToEnd();
+                    nextLogOffset = logStream.Position;
                     logStream.Position = backupPosition;
                     return log;
                 }
@@ -1044,11 +1042,11 @@ namespace Meltalor.Extractor.App
             else if (remoteUri == "*")
                 remoteUri = "https://catalog.example/packs/root/catalog2.json";
 
-            var relPathTo1 = "/bpacks";
-            var relPath = path?.IndexOf(relPathTo1, StringComparison.OrdinalIgnoreCase) == 0 ? path.Substring(relPathTo1.Length) : null;
+            var bpacksPath = "/bpacks";
+            var relPath = path?.IndexOf(bpacksPath, StringComparison.OrdinalIgnoreCase) == 0 ? path.Substring(bpacksPath.Length) : null;
 
-            if (!ContentExplorer.storage.EntryExists(relPathTo1))
-                ContentExplorer.storage.CreateStorage(relPathTo1, true);
+            if (!ContentExplorer.storage.EntryExists(bpacksPath))
+                ContentExplorer.storage.CreateStorage(bpacksPath, true);
 
 			if (syncMode)
 			{
@@ -1147,11 +1145,11 @@ namespace Meltalor.Extractor.App
             try
             {
                 if (uri == null) return;
-                var folerUri = GetBestDestFolder(uri);
+                var folderUri = GetBestDestFolder(uri);
 
-                if (folerUri == DestinationUri && AppStorage != null) return;
-                var rootStorage = Provider.openStorageByUri(folerUri, true);
-				Settings.destinationUri = folerUri;
+                if (folderUri == DestinationUri && AppStorage != null) return;
+                var rootStorage = Provider.openStorageByUri(folderUri, true);
+				Settings.destinationUri = folderUri;
 			    AppStorage?.Dispose();
                 _contentExplorer?.Dispose();
                 AppStorage = rootStorage;
@@ -1175,7 +1173,7 @@ namespace Meltalor.Extractor.App
 			if (_jump == null)
 				throw new NotSupportedException();
 
-			return _jump?.start();
+			return _jump.start();
         }
 
         public string jump_stop()

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO.Compression;
 using System.IO.Pipes;
-using System.Net;
 using System.Net.Http;
 using System.Reflection;
 
@@ -158,7 +157,6 @@ class LiJump
 
             Log("Downloading version: " + newVersion.ToString(3) + "\nPlease wait...");
             using (var httpClient = new HttpClient())
-            using (WebClient client = new WebClient())
             {
                 var zipFile = Path.GetTempFileName();
                 try
