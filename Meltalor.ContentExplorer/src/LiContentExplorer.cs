@@ -44,17 +44,14 @@ namespace Meltalor.ContentExplorer
 
                 bool isChanged = false;
                 var map = new Dictionary<string, IVirtualStorageProvider>(value.VirtualStorageProviders);
-                if (value != null)
+                if (!value.VirtualStorageProviders.ContainsKey(zipPackageExtension))
                 {
-                    if (!value.VirtualStorageProviders.ContainsKey(zipPackageExtension))
+                    foreach (var zipPackageExtension in LiContentExplorer.zipPackageExtensions)
                     {
-                        foreach (var zipPackageExtension in LiContentExplorer.zipPackageExtensions)
+                        if (!map.ContainsKey(zipPackageExtension))
                         {
-                            if (!map.ContainsKey(zipPackageExtension))
-                            {
-                                map.Add(zipPackageExtension, new ZipVirualStorageProvider());
-                                isChanged = true;
-                            }
+                            map.Add(zipPackageExtension, new ZipVirualStorageProvider());
+                            isChanged = true;
                         }
                     }
                 }
