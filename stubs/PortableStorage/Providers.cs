@@ -65,15 +65,28 @@ namespace PortableStorage.Providers
 
         public StorageEntryBase[] GetEntries(string searchPattern = null)
         {
-            return new DirectoryInfo(_path).EnumerateFileSystemInfos(searchPattern ?? "*").Select(x => new StorageEntryBase
+            return new DirectoryInfo(_path).EnumerateFileSystemInfos(searchPattern ?? "*").Select(ToEntry).Where(x => x != null).ToArray();
+        }
+
+        /// <summary>Null for an entry that was renamed or deleted while the folder was being listed.</summary>
+        private static StorageEntryBase ToEntry(FileSystemInfo x)
+        {
+            try
             {
-                Uri = FileUri(x.FullName),
-                Name = x.Name,
-                IsStorage = x is DirectoryInfo,
-                LastWriteTime = x.LastWriteTime,
-                Attributes = (StreamAttributes)((int)x.Attributes & 0x17) | (x.Name.StartsWith('.') ? StreamAttributes.Hidden : 0),
-                Size = x is FileInfo file ? file.Length : 0
-            }).ToArray();
+                return new StorageEntryBase
+                {
+                    Uri = FileUri(x.FullName),
+                    Name = x.Name,
+                    IsStorage = x is DirectoryInfo,
+                    LastWriteTime = x.LastWriteTime,
+                    Attributes = (StreamAttributes)((int)x.Attributes & 0x17) | (x.Name.StartsWith('.') ? StreamAttributes.Hidden : 0),
+                    Size = x is FileInfo file ? file.Length : 0
+                };
+            }
+            catch (IOException e) when (e is FileNotFoundException or DirectoryNotFoundException)
+            {
+                return null;
+            }
         }
 
         public long GetFreeSpace() => new DriveInfo(_path).AvailableFreeSpace;

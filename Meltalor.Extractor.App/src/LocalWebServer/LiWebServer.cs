@@ -48,7 +48,7 @@ public class LiWebServer : IDisposable
         contentStorage = options.ContentStorage;
         isBroadcasting = options.ListenToPublic;
         portNumber = options.PortNumber != 0 ? options.PortNumber : FreePort();
-        contentPortNumber = options.ContentPortNumber != 0 ? options.ContentPortNumber : FreePort();
+        contentPortNumber = options.ContentPortNumber != 0 ? options.ContentPortNumber : FreePort(portNumber);
     }
 
     public int portNumber { get; }
@@ -66,13 +66,14 @@ public class LiWebServer : IDisposable
             .Prepend(serverAddressLocal).ToArray()
         : new[] { serverAddressLocal };
 
-    private static int FreePort()
+    /// <summary>A port that is free now and is not <paramref name="takenPort"/>, which the system may hand out again once it is let go.</summary>
+    private static int FreePort(int takenPort = 0)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        return port;
+        return port == takenPort ? FreePort(takenPort) : port;
     }
 
     private HttpListener Listen(int port, Func<HttpListenerContext, Task> handler)
