@@ -431,13 +431,13 @@ namespace Meltalor.ContentExplorer
         }
         LiContentInfo getStorageContentInfo(Storage storage)
         {
-            var metaPath = storage.StreamExists(folder_info) ? folder_info : folder_info;
+            var metaPath = storage.StreamExists(folder_info_local) ? folder_info_local : folder_info;
             if (!storage.StreamExists(metaPath))
                 return null;
 
             try
             {
-                var json = storage.ReadAllText(folder_info);
+                var json = storage.ReadAllText(metaPath);
                 var entry = JsonSerializer.Deserialize<LiFsEntry>(json);
                 // The metadata can hold a full entry with contentInfo or a bare content-info
                 // object, so the bare form is tried when no contentInfo is present.
