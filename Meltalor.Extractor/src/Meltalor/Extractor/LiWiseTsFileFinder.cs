@@ -74,8 +74,8 @@ namespace Meltalor.Extractor {
 						// Hidden and system folders are skipped, and any folder that cannot be
 						// opened is passed over without notice.
 						if (item.IsHidden || item.Attributes.HasFlag(StreamAttributes.System)) continue;
-						var storageEntry = storage.OpenStorage(name);
-						startImp(storageEntry, deepLevel - 1);
+						var subStorage = storage.OpenStorage(name);
+						startImp(subStorage, deepLevel - 1);
 					} catch {
 					}
 				}

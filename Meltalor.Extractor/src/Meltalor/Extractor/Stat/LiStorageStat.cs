@@ -48,9 +48,9 @@ public class LiStorageStat : ILiXmlSerializable
 
 	// load from xml
 	public void deserialize(XElement element) {
-		var xPath = element.Attribute("name");
+		var xName = element.Attribute("name");
 		// A missing name attribute yields an empty name rather than null.
-		name = xPath != null ? xPath.Value : "";
+		name = xName != null ? xName.Value : "";
 		var xElements = element.Elements();
 		foreach (var item in xElements) {
 			// Child elements with any other name are ignored, and both kinds may appear mixed in
